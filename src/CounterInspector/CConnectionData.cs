@@ -4,8 +4,8 @@ using System.Net;
 using System.Net.Sockets;
 using CounterExplorer.MainExplorer;
 using CounterExplorer.MainExplorer.ProjectDescription;
-using CounterExplorer.MainExplorer.ProjectDescription.CMediaOverIP;
-using CounterExplorer.MainExplorer.ProjectDescription.CMediaSerial;
+using static CounterExplorer.MainExplorer.ProjectDescription.CMediaOverIP;
+using static CounterExplorer.MainExplorer.ProjectDescription.CMediaSerial;
 using Modbus.Device;
 
 namespace CounterExplorer.CounterInspector

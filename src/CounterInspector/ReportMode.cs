@@ -47,5 +47,9 @@ namespace CounterExplorer.CounterInspector
         /// Reads parameters selected by a mask.
         /// </summary>
         ReadByMask=8,
+        /// <summary>
+        /// Report from the start of the gas-day cycle.
+        /// </summary>
+        StartOfDayCycle=9,
     }
 }

@@ -1365,12 +1365,12 @@ namespace CounterExplorer.InspectorParameters
     /// </summary>
     public static DateTime ToUTC(DateTime newValue, TimeMode timeMode, short timeZone)
     {
-      return (timeMode == TimeMode.Local) ? newValue.AddMinutes(-timeZone) : newValue;
+      return (timeMode == TimeMode.LocalTime) ? newValue.AddMinutes(-timeZone) : newValue;
     }
 
     public static DateTime FromUTC(DateTime dateTime, TimeMode timeMode, short timeZone)
     {
-      return (timeMode == TimeMode.Local) ? dateTime.AddMinutes(timeZone) : dateTime;
+      return (timeMode == TimeMode.LocalTime) ? dateTime.AddMinutes(timeZone) : dateTime;
     }
 
   }

@@ -1,0 +1,142 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using CounterExplorer;
+using CounterExplorer.InspectorParameters;
+using CounterExplorer.MainExplorer.ProjectDescription;
+using MeterStandIn;
+using Xunit;
+
+/// <summary>
+/// The jobs that the main window joins, run through MainForm and TaskState against the meter
+/// stand-in on a free loopback port, with the window's messages pumped until the result shows.
+/// </summary>
+public class MainFormTests : IDisposable
+{
+    readonly MeterServer meter = new MeterServer();
+    readonly MainForm form;
+
+    public MainFormTests()
+    {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        meter.Start();
+        form = new MainForm();
+        form.taskState.Parameters.Media = new CMediaOverIP(new CMediaOverIP.CMediaOverIPOptions { Port = meter.Port.ToString() });
+        form.Show();
+        Find<NumericUpDown>("nudAddress").Value = 1;
+    }
+
+    public void Dispose()
+    {
+        if (!form.IsDisposed) form.Close();
+        meter.Dispose();
+    }
+
+    T Find<T>(string name) where T : Control
+    {
+        return (T)form.Controls.Find(name, true).Single();
+    }
+
+    static void Pump(Func<bool> done, int seconds = 20)
+    {
+        var end = DateTime.Now.AddSeconds(seconds);
+        while (!done())
+        {
+            Assert.True(DateTime.Now < end, "timed out");
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    string StateText()
+    {
+        return string.Join("\n", Find<TreeView>("tvCurrentState").Nodes.Cast<TreeNode>()
+            .SelectMany(n => n.Nodes.Cast<TreeNode>()).Select(n => n.Text));
+    }
+
+    [Fact]
+    public void CurrentStateShowsMeterAndAdapter()
+    {
+        Pump(() => StateText().Contains("Версия ПО: 1.30") && StateText().Contains("Лицензия:"));
+        var text = StateText();
+        Assert.Contains("Заводской номер: " + form.taskState.Acs5002.CurrentStateItems["Sn"].ReadValue, text);
+        Assert.Contains("Стандартный объем:", text);
+        Assert.DoesNotContain("Регион", text.Split('\n').Where(l => l.EndsWith(": ")).FirstOrDefault() ?? "");
+    }
+
+    static IEnumerable<Control> All(Control parent)
+    {
+        return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+    }
+
+    /// <summary>Marks only the pressure for writing, as a user would on the parameters tab.</summary>
+    void WritePressure(string password, uint value)
+    {
+        var page = Find<TabPage>("tpParams");
+        foreach (var box in All(page).OfType<CheckBox>())
+        {
+            if (box.ThreeState) box.CheckState = CheckState.Indeterminate;
+            else if (box.Text == "") box.Checked = false;
+        }
+        var row = All(page).First(c => c is Label && c.Text == "Давление, Па");
+        var controls = row.Parent.Controls.Cast<Control>().ToList();
+        int i = controls.IndexOf(row);
+        ((CheckBox)controls[i + 2]).Checked = true;
+        controls[i + 3].Text = value.ToString();
+        Find<TextBox>("tbPassword").Text = password;
+        TaskState.StatusList.Clear();
+        Find<Button>("btnWriteParams").PerformClick();
+    }
+
+    [Fact]
+    public void ParametersReadWrittenAndReadBack()
+    {
+        var tabs = Find<TabControl>("tabControl");
+        tabs.SelectedTab = Find<TabPage>("tpParams");
+        var acs = form.taskState.Acs5002;
+        Pump(() => acs.Params["Pressure"].ReadValueIsValid);
+
+        WritePressure("0", 98765);
+        Pump(() => TaskState.StatusList.Contains("Параметры записаны успешно"));
+        Pump(() => acs.Params["Pressure"].ReadValueIsValid && acs.Params["Pressure"].GetReadValue<uint>() == 98765);
+
+        WritePressure("12345", 90000);
+        Pump(() => TaskState.StatusList.Contains("Не удалось записать параметры"));
+        Pump(() => acs.Params["Pressure"].ReadValueIsValid);
+        Assert.Equal(98765u, acs.Params["Pressure"].GetReadValue<uint>());
+    }
+
+    [Fact]
+    public void ReportIsFormedAndStoredInArchive()
+    {
+        var acs = form.taskState.Acs5002;
+        Pump(() => acs.SoftVersion == 130 && acs.CurrentStateItems["Sn"].ReadValueIsValid);
+        Find<TabControl>("tabControl").SelectedTab = Find<TabPage>("tpReport");
+        Find<ComboBox>("cbReportMode").SelectedIndex = 0;
+        Find<ComboBox>("cbPostavshik").Text = "Газ-Сервис";
+        Find<Button>("btnMakeReport").PerformClick();
+        Pump(() => Application.OpenForms.OfType<CounterExplorer.reports.FReport>().Any(), 120);
+        string sn = acs.CurrentStateItems["Sn"].ReadValue;
+        Assert.Contains(sn, Archive.GetSns());
+        Assert.Contains("Газ-Сервис", form.taskState.Parameters.Postavshiks);
+        foreach (var f in Application.OpenForms.OfType<CounterExplorer.reports.FReport>().ToList()) f.Close();
+    }
+
+    [Fact]
+    public void SettingsSurviveRestart()
+    {
+        Find<ComboBox>("cbLocation").Text = "ул. Ленина, 1";
+        Find<TextBox>("tbLicCode").Text = "ABCD";
+        Find<NumericUpDown>("nudAddress").Value = 5;
+        form.Close();
+
+        var again = new TaskState();
+        again.LoadParams();
+        Assert.Equal("ул. Ленина, 1", again.Parameters.Location);
+        Assert.Equal("ABCD", again.Parameters.LicActivationCode);
+        Assert.Equal(5, again.Acs5002.ModbusAddress);
+        Assert.Equal(meter.Port, ((CMediaOverIP.CMediaOverIPOptions)again.Parameters.Media.Options).PortN);
+    }
+}

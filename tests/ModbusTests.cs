@@ -1,0 +1,107 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+using CounterExplorer.CounterInspector;
+using CounterExplorer.MainExplorer.ProjectDescription;
+using CounterExplorer.ModbusParameter;
+using MeterStandIn;
+using Xunit;
+
+// The Modbus RTU replacement (stubs/Modbus) as the program drives it: CDataMedia over CIPConnectionData.
+public class ModbusTests
+{
+    readonly List<string> _events = new List<string>();
+
+    CDataMedia Open(MeterServer meter, byte devId, int timeout) =>
+        new CDataMedia(new CMediaOverIP(new CMediaOverIP.CMediaOverIPOptions { Port = meter.Port.ToString(), SocketTimeout = timeout.ToString() }),
+            devId, e => { lock (_events) _events.Add(e); });
+
+    static void Wait(ManualResetEventSlim done) => Assert.True(done.Wait(15000), "batch did not finish");
+
+    bool Logged(string text)
+    {
+        lock (_events) return _events.Exists(e => e.Contains(text));
+    }
+
+    [Fact]
+    public void BatchOfWritesAndReadsRoundTrips()
+    {
+        using (var meter = new MeterServer(version: 130))
+        {
+            meter.Start();
+            using (var media = Open(meter, 1, 1000))
+            {
+                var list = new CParametersList();
+                list.AddWriteHoldingRegister("", 11, 2, "Пароль");
+                list.AddReadHoldingRegister("", 11, 2, "Состояние защиты");
+                list.AddReadInputRegister("", 27, 1, "Версия");
+                var done = new ManualResetEventSlim();
+                Assert.True(media.ReadWriteItems(1, list.Items, new[] { new ushort[] { 0, 0 }, null, null }, o => done.Set(), null));
+                Wait(done);
+                Assert.Equal(0xD822, media.Data[1][0]);
+                Assert.Equal(130, media.Data[2][0]);
+            }
+        }
+    }
+
+    [Fact]
+    public void SlaveExceptionReplyIsReportedWithItsCode()
+    {
+        using (var meter = new MeterServer())
+        {
+            meter.Start();
+            using (var media = Open(meter, 1, 1000))
+            {
+                var list = new CParametersList();
+                list.AddReadInputRegister("", 9000, 1, "Нет такого");
+                var done = new ManualResetEventSlim();
+                media.ReadItems(1, list.Items, o => done.Set());
+                Wait(done);
+                Assert.Null(media.Data[0]);
+                Assert.True(Logged("'Нет такого' exception 2"));
+            }
+        }
+    }
+
+    [Fact]
+    public void AbsentSlaveTimesOutWithoutBreakingTheLink()
+    {
+        using (var meter = new MeterServer())
+        {
+            meter.Start();
+            using (var media = Open(meter, 77, 300))
+            {
+                var list = new CParametersList();
+                list.AddReadInputRegister("", 27, 1, "Версия", repeatCount: 0);
+                var done = new ManualResetEventSlim();
+                media.ReadItems(77, list.Items, o => done.Set());
+                Wait(done);
+                Assert.True(Logged("Не удалось прочитать параметр 'Версия'"));
+                Assert.False(Logged("Операция ввода-вывода прервана"));
+                Assert.True(media.Opened);
+            }
+        }
+    }
+
+    [Fact]
+    public void CancelBreaksTheRunningRequest()
+    {
+        using (var meter = new MeterServer())
+        {
+            meter.Start();
+            using (var media = Open(meter, 77, 10000))
+            {
+                var list = new CParametersList();
+                list.AddReadInputRegister("", 27, 1, "Версия");
+                var done = new ManualResetEventSlim();
+                var clock = Stopwatch.StartNew();
+                media.ReadItems(77, list.Items, o => done.Set());
+                Thread.Sleep(300);
+                media.Cancel();
+                Wait(done);
+                Assert.True(clock.ElapsedMilliseconds < 3000);
+                Assert.True(Logged("Операция прервана пользователем"));
+            }
+        }
+    }
+}
