@@ -83,7 +83,6 @@ namespace CounterExplorer
             this.statusStrip = new System.Windows.Forms.StatusStrip();
             this.tsslStatus = new System.Windows.Forms.ToolStripStatusLabel();
             this.tspbProgress = new System.Windows.Forms.ToolStripProgressBar();
-            this.progressTimer = new System.Windows.Forms.Timer(this.components);
             this.SuspendLayout();
             // 
             // pnlTop
@@ -287,7 +286,7 @@ namespace CounterExplorer
             // 
             this.gbPassword.Text = "Смена пароля";
             this.gbPassword.Location = new System.Drawing.Point(8, 8);
-            this.gbPassword.Size = new System.Drawing.Size(440, 110);
+            this.gbPassword.Size = new System.Drawing.Size(560, 110);
             this.gbPassword.Name = "gbPassword";
             this.gbPassword.TabIndex = 18;
             this.gbPassword.Controls.Add(this.lblCurrentPassword);
@@ -341,7 +340,7 @@ namespace CounterExplorer
             // 
             this.gbRestore.Text = "Восстановление пароля";
             this.gbRestore.Location = new System.Drawing.Point(8, 124);
-            this.gbRestore.Size = new System.Drawing.Size(440, 90);
+            this.gbRestore.Size = new System.Drawing.Size(560, 90);
             this.gbRestore.Name = "gbRestore";
             this.gbRestore.TabIndex = 24;
             this.gbRestore.Controls.Add(this.btnReadRequest);
@@ -395,7 +394,7 @@ namespace CounterExplorer
             // 
             this.gbBattery.Text = "Батарея";
             this.gbBattery.Location = new System.Drawing.Point(8, 220);
-            this.gbBattery.Size = new System.Drawing.Size(440, 85);
+            this.gbBattery.Size = new System.Drawing.Size(560, 85);
             this.gbBattery.Name = "gbBattery";
             this.gbBattery.TabIndex = 30;
             this.gbBattery.Controls.Add(this.btnResetBattery);
@@ -423,7 +422,7 @@ namespace CounterExplorer
             // 
             this.gbLicense.Text = "Лицензия адаптера";
             this.gbLicense.Location = new System.Drawing.Point(8, 311);
-            this.gbLicense.Size = new System.Drawing.Size(440, 85);
+            this.gbLicense.Size = new System.Drawing.Size(560, 85);
             this.gbLicense.Name = "gbLicense";
             this.gbLicense.TabIndex = 33;
             this.gbLicense.Controls.Add(this.tbLicCode);
@@ -497,7 +496,8 @@ namespace CounterExplorer
             // 
             this.dtpDate1.Location = new System.Drawing.Point(150, 68);
             this.dtpDate1.Width = 150;
-            this.dtpDate1.Format = System.Windows.Forms.DateTimePickerFormat.Short;
+            this.dtpDate1.Format = System.Windows.Forms.DateTimePickerFormat.Custom;
+            this.dtpDate1.CustomFormat = "dd.MM.yyyy";
             this.dtpDate1.Name = "dtpDate1";
             this.dtpDate1.TabIndex = 42;
             // 
@@ -513,7 +513,8 @@ namespace CounterExplorer
             // 
             this.dtpDate2.Location = new System.Drawing.Point(150, 96);
             this.dtpDate2.Width = 150;
-            this.dtpDate2.Format = System.Windows.Forms.DateTimePickerFormat.Short;
+            this.dtpDate2.Format = System.Windows.Forms.DateTimePickerFormat.Custom;
+            this.dtpDate2.CustomFormat = "dd.MM.yyyy";
             this.dtpDate2.Name = "dtpDate2";
             this.dtpDate2.TabIndex = 44;
             // 
@@ -642,8 +643,6 @@ namespace CounterExplorer
             this.tabControl.SelectedIndexChanged += new System.EventHandler(this.tabControl_SelectedIndexChanged);
             this.tvCurrentState.AfterExpand += new System.Windows.Forms.TreeViewEventHandler(this.tvCurrentState_AfterExpandCollapse);
             this.tvCurrentState.AfterCollapse += new System.Windows.Forms.TreeViewEventHandler(this.tvCurrentState_AfterExpandCollapse);
-            this.progressTimer.Interval = 1000;
-            this.progressTimer.Tick += new System.EventHandler(this.progressTimer_Tick);
             // 
             // MainForm
             // 
@@ -729,6 +728,5 @@ namespace CounterExplorer
         private System.Windows.Forms.StatusStrip statusStrip;
         private System.Windows.Forms.ToolStripStatusLabel tsslStatus;
         private System.Windows.Forms.ToolStripProgressBar tspbProgress;
-        private System.Windows.Forms.Timer progressTimer;
     }
 }

@@ -74,6 +74,8 @@ namespace CounterExplorer
             taskState.OnSetStatus = message =>
             {
                 tsslStatus.Text = message;
+                // Each record read reports itself here, so the bar counts the records.
+                if (tspbProgress.Visible && tspbProgress.Value < tspbProgress.Maximum) tspbProgress.Value++;
                 if (!string.IsNullOrEmpty(message) && TaskState.StatusList.LastOrDefault() != message)
                 {
                     Trace.WriteLine(message);
@@ -88,10 +90,9 @@ namespace CounterExplorer
                 tspbProgress.Maximum = Math.Max(count, 1);
                 tspbProgress.Value = 0;
                 tspbProgress.Visible = true;
-                progressTimer.Start();
             };
             taskState.OnProgressStart = () => tspbProgress.Visible = true;
-            taskState.OnProgressStop = () => { progressTimer.Stop(); tspbProgress.Visible = false; };
+            taskState.OnProgressStop = () => tspbProgress.Visible = false;
             taskState.OnEnableSendControl = EnableSendControls;
             taskState.OnCancelQueueCommands = () => { EnableSendControls(true); taskState.OnProgressStop(); };
             taskState.OnWritePassword = WritePassword;
@@ -103,8 +104,8 @@ namespace CounterExplorer
                 Trace.WriteLine(message);
                 MessageBox.Show(this, message, "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
             };
-            taskState.OnReadCurrentState = isOk => ShowCurrentState();
-            taskState.OnUpdateAdapterVersion = isOk => ShowCurrentState();
+            taskState.OnReadCurrentState = ShowCurrentState;
+            taskState.OnUpdateAdapterVersion = isOk => ShowCurrentState(true);
             taskState.OnReadParams = isOk => ShowParams();
             taskState.OnChangeAcs5002Sn = () =>
             {
@@ -184,11 +185,6 @@ namespace CounterExplorer
             taskState.SendCommand(cmd);
         }
 
-        private void progressTimer_Tick(object sender, EventArgs e)
-        {
-            if (tspbProgress.Value < tspbProgress.Maximum) tspbProgress.Value++;
-        }
-
         /// <summary>
         /// Takes the password from the window (the parameters tab or, on the additional tab, the
         /// current password), hands it to the meter state and runs the action. An empty password
@@ -215,14 +211,16 @@ namespace CounterExplorer
             TreeNode node = nodes[key] ?? nodes.Add(key, text);
             if (node.Text != text) node.Text = text;
             bool expanded;
-            if (taskState.Parameters.tvCurrentStateExpandNodes.TryGetValue(key, out expanded) && expanded != node.IsExpanded)
+            // A node the user has not folded yet stays expanded.
+            if (!taskState.Parameters.tvCurrentStateExpandNodes.TryGetValue(key, out expanded)) expanded = true;
+            if (expanded != node.IsExpanded && node.Nodes.Count > 0)
             {
                 if (expanded) node.Expand(); else node.Collapse();
             }
             return node;
         }
 
-        void ShowCurrentState()
+        void ShowCurrentState(bool isOk)
         {
             tvCurrentState.BeginUpdate();
             var counter = SetNode(tvCurrentState.Nodes, "Counter", "Счетчик");
@@ -230,8 +228,10 @@ namespace CounterExplorer
             foreach (var item in taskState.Acs5002.CurrentStateItems)
             {
                 var nodes = HardwareItems.Contains(item.Key) ? hardware.Nodes : counter.Nodes;
+                // An item that this poll did not read again keeps the value last shown.
                 if (item.Value.NotAvailable) nodes.RemoveByKey(item.Key);
-                else SetNode(nodes, item.Key, StateItemNames[item.Key] + ": " + (item.Value.ReadValueIsValid ? item.Value.ReadValue : ""));
+                else if (item.Value.ReadValueIsValid || !isOk || nodes[item.Key] == null)
+                    SetNode(nodes, item.Key, StateItemNames[item.Key] + ": " + (item.Value.ReadValueIsValid ? item.Value.ReadValue : ""));
             }
             var adapter = SetNode(tvCurrentState.Nodes, "Adapter", "Адаптер");
             var a = taskState.UsbAdapter.AdapterParam;

@@ -1063,6 +1063,7 @@ namespace CounterExplorer.InspectorParameters
         CurrentStateItems["Sn"].ReadValue = value.ToString();
         NeedUpdateSoftVersion = !CurrentStateItems["Sn"].ReadValueIsValid || (LastSn != CurrentStateItems["Sn"].ReadValue);
         CurrentStateItems["Sn"].ReadValueIsValid = true;
+        LastSn = CurrentStateItems["Sn"].ReadValue;
       }
       else
       {

@@ -54,7 +54,7 @@ namespace CounterExplorer.InspectorParameters
         public string AllParam = "";
 
         public string LastPlotSn = "";
-        public string VisibleGroups = "volume";
+        public string VisibleGroups = "Volume";
         public string VisiblePeriods = "day";
         public double XMin = 0;
         public double XMax = 0;
