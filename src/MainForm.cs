@@ -64,7 +64,7 @@ namespace CounterExplorer
         HashSet<ReportMode> plotReportSet;
         PlotForm plotForm;
         FReport reportForm;
-        CReportData lastReportData;
+        internal CReportData lastReportData;
         ReportConfig lastReportConfig;
 
         public MainForm()

@@ -121,6 +121,10 @@ public class MainFormTests : IDisposable
         string sn = acs.CurrentStateItems["Sn"].ReadValue;
         Assert.Contains(sn, Archive.GetSns());
         Assert.Contains("Газ-Сервис", form.taskState.Parameters.Postavshiks);
+        var main = form.lastReportData.MainDatas.ToDictionary(x => x.Description, x => x.Value);
+        Assert.EndsWith(" час", main["Общее время работы (наработка)"]);
+        Assert.EndsWith(" мес", main["Остаточный срок службы батареи"]);
+        Assert.Equal(1.0, double.Parse(main["Коэффициент сжимаемости"]), 3);
         foreach (var f in Application.OpenForms.OfType<CounterExplorer.reports.FReport>().ToList()) f.Close();
     }
 

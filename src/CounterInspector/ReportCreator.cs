@@ -233,7 +233,7 @@ namespace CounterExplorer.CounterInspector
                                         // Example: {5, 1} gives 65541.
                                         value += vals[j] * (1L << j * 16);
                                     }
-                                    if (mp.DataType == Modbus.Data.ModbusDataType.INT16 && mp.Address.Value >= 4 && mp.Address.Value <= 8)
+                                    if (mp.DataType == Modbus.Data.ModbusDataType.InputRegister && mp.Address.Value >= 4 && mp.Address.Value <= 8)
                                     {
                                         // Durations under 600 are shown in seconds, under 36000 in
                                         // whole minutes, and otherwise in whole hours. Example:
@@ -251,11 +251,11 @@ namespace CounterExplorer.CounterInspector
                                             val = (value / 3600).ToString() + " час";
                                         }
                                     }
-                                    else if (mp.DataType == Modbus.Data.ModbusDataType.INT16 && mp.Address.Value == 16)
+                                    else if (mp.DataType == Modbus.Data.ModbusDataType.InputRegister && mp.Address.Value == 16)
                                     {
                                         val = value.ToString() + " мес";
                                     }
-                                    else if (mp.DataType == Modbus.Data.ModbusDataType.FLOAT && mp.Address.Value == 10)
+                                    else if (mp.DataType == Modbus.Data.ModbusDataType.HoldingRegister && mp.Address.Value == 10)
                                     {
                                         val = (mp.Mult * value).ToString("0.000000");
                                     }

@@ -41,7 +41,7 @@ namespace CounterExplorer.reports
             reportViewer1.LocalReport.DataSources.Add(new ReportDataSource("DataSetMonth", rd.MonthArchive));
             reportViewer1.LocalReport.DataSources.Add(new ReportDataSource("DataSetMonthSumm", rd.MonthArchiveSumm));
 
-            var ShowDaysData = reportConfig.ReportMode == CounterInspector.ReportMode.Consolidated
+            var ShowDaysData = reportConfig.ReportMode == CounterInspector.ReportMode.Consolidated || reportConfig.ReportMode == CounterInspector.ReportMode.ReportByMonth
                 || reportConfig.ReportMode == CounterInspector.ReportMode.ReportAllDays || reportConfig.ReportMode == CounterInspector.ReportMode.StartOfDayCycle || reportConfig.ReportMode == CounterInspector.ReportMode.ReportByPeriod;
             if (!ShowDaysData)
                 if (reportConfig.ReportMode == CounterInspector.ReportMode.Consolidated)

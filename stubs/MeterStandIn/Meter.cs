@@ -1,5 +1,6 @@
 // Stand-in for the gas meter and its USB/IP adapter (a device stand-in): the registers the service tool reads and
-// writes, with values computed from the meter's own clock and a steady daily flow pattern, and state changed by writes.
+// writes, with values computed from the meter's own clock and a steady flow (daily, ten-day and yearly swings), and
+// state changed by writes.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -10,14 +11,17 @@ namespace MeterStandIn
     class Meter
     {
         static readonly DateTime Made = new DateTime(2019, 3, 1), Verified = new DateTime(2023, 3, 14);
-        const double Q0 = 1.2, W = Math.PI / 12; // mean work flow (m3/h) and its daily cycle (rad/h)
+        // Work flow (m3/h): a mean with daily, ten-day and yearly swings (amplitude, period h, peak h after Made).
+        const double Q0 = 1.2;
+        static readonly double[] Amp = { 0.4, 0.2, 0.3 }, Period = { 24, 240, 8766 }, Peak = { 18, 0, 7680 };
         const int FaultSeconds = 12000, Temp = 125, AdapterSn = 310245; // Temp in tenths of a degree
 
         public bool Sensor;
         byte _addr;
         readonly int _ver, _gv; // reported version; version whose registers exist (101 is a 55 without flags)
         readonly int _sn;
-        // Stored holding values: 8..9 pressure, 10 Z, 25 time zone, 27..28 gas day (UTC), 119, 124..127.
+        // Stored holding values: 8..9 pressure, 10 Z, 25 time zone (minutes), 27..28 gas day (UTC), 119, 124..127.
+        // The clock runs in UTC: input 10..15 show it with the time zone, input 28..33 and holding 104..109 as UTC.
         readonly ushort[] _h = new ushort[128];
         readonly ushort[] _lic = new ushort[8], _adTime = new ushort[6];
         readonly List<(DateTime T, int Code)> _events = new List<(DateTime, int)>(); // newest first, 100 kept
@@ -49,10 +53,21 @@ namespace MeterStandIn
         int Pressure { get { return Sensor ? 102825 : _h[8] | _h[9] << 16; } }
         double Z { get { return Sensor ? 1 - Pressure * _h[124] / 4e10 : _h[10] / 10000.0; } }
         double K { get { return Pressure / 101325.0 * 293.15 / (273.15 + Temp / 10.0) / Z; } }
-        int HwFlags { get { return 0x0103 | (Sensor ? 2 : 1) << 5; } } // type Prinz-M, LMT70 (+MS5611), comparator
+        int HwFlags { get { return 0x0103 | (Sensor ? 2 : 1) << 5; } } // counter type 0x01, sensor set 1 (2 with pressure), comparator
         static double Hours(DateTime t) { return Math.Max(0, (t - Made).TotalHours); }
-        static double Flow(DateTime t) { return Q0 * (1 + 0.5 * Math.Cos(W * Hours(t))); }
-        static double Vw(DateTime t) { double x = Hours(t); return Q0 * (x + 0.5 * Math.Sin(W * x) / W); }
+        static double Flow(DateTime t) { return Wave(t, false); }
+        static double Vw(DateTime t) { return Wave(t, true); } // the integral of Flow from Made
+
+        static double Wave(DateTime t, bool integral)
+        {
+            double x = Hours(t), v = integral ? x : 1;
+            for (int i = 0; i < 3; i++)
+            {
+                double w = 2 * Math.PI / Period[i];
+                v += Amp[i] * (integral ? (Math.Sin(w * (x - Peak[i])) + Math.Sin(w * Peak[i])) / w : Math.Cos(w * (x - Peak[i])));
+            }
+            return Q0 * v;
+        }
         static int Secs(DateTime t, DateTime from) { return t > from ? (int)(t - from).TotalSeconds : 0; }
         int BatteryMonths(DateTime u) { return (int)((u - _batteryStart).TotalDays / 30.44); }
         static int At(List<int> m, int k) { return k < m.Count ? m[k] & 0xFFFF : 0; }
@@ -212,7 +227,6 @@ namespace MeterStandIn
 
         int Hold(int r, DateTime u)
         {
-            var l = u.AddMinutes(Tz);
             int g = (GasUtc + Tz + 1440) % 1440;
             if (r >= 25 && r <= 28 || r >= 104 && r <= 109) { if (_gv < 64) return -1; }
             else if (r == 21 || r == 22) { if (_gv < 55) return -1; }
@@ -234,7 +248,7 @@ namespace MeterStandIn
             if (r < 29) return _h[r];
             if (r >= 96 && r <= 99) return (int)(Mix((ulong)_sn * 977 + (ulong)(u - Made).Days) >> 16 * (r - 96)) & 0xFFFF;
             if (r >= 100 && r <= 103) return Swap((int)(Request(u) >> (48 - 16 * (r - 100))));
-            if (r >= 104 && r <= 109) return new[] { l.Second, l.Minute, l.Hour, l.Day, l.Month, l.Year }[r - 104];
+            if (r >= 104 && r <= 109) return new[] { u.Second, u.Minute, u.Hour, u.Day, u.Month, u.Year }[r - 104];
             return -1;
         }
 
@@ -303,9 +317,9 @@ namespace MeterStandIn
             }
             for (int i = 0; i < n; i++) if (Command(a + i)) return 3;
 
+            // Time is written in UTC (104..109; before v64 at 15..20, where there is no time zone).
             var h = (ushort[])_h.Clone();
-            var l = u.AddMinutes(Tz);
-            int[] t = { l.Second, l.Minute, l.Hour, l.Day, l.Month, l.Year };
+            int[] t = { u.Second, u.Minute, u.Hour, u.Day, u.Month, u.Year };
             int g = (GasUtc + Tz + 1440) % 1440, gh = g / 60, gm = g % 60, tb = _gv < 64 ? 15 : 104, cmd = -1;
             bool timeSet = false, gasLocal = false;
             for (int i = 0; i < n; i++)
@@ -324,8 +338,8 @@ namespace MeterStandIn
                 h[27] = (ushort)(gu / 60);
                 h[28] = (ushort)(gu % 60);
             }
-            DateTime nl = l;
-            if (timeSet && !TryDate(t[5], t[4], t[3], t[2], t[1], t[0], out nl) || h[27] > 23 || h[28] > 59 || h[10] == 0
+            DateTime nt = u;
+            if (timeSet && !TryDate(t[5], t[4], t[3], t[2], t[1], t[0], out nt) || h[27] > 23 || h[28] > 59 || h[10] == 0
                 || Math.Abs((short)h[25]) > 840 || cmd != -1 && cmd != 0x1068 && (_gv < 130 || cmd != 0x15A8 && cmd != 0x14A8))
                 return 3;
             var codes = new List<int>();
@@ -338,7 +352,7 @@ namespace MeterStandIn
             Array.Copy(h, _h, h.Length);
             if (timeSet)
             {
-                _clockShift = nl.AddMinutes(-Tz) - DateTime.UtcNow;
+                _clockShift = nt - DateTime.UtcNow;
                 AddEvent(Utc, 11);
             }
             if (cmd == 0x1068)
