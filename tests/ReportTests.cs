@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using CounterExplorer.CounterInspector;
 using CounterExplorer.reports;
 using Microsoft.Reporting.WinForms;
@@ -11,7 +10,7 @@ using Xunit;
 
 // The report window (FReport over the ReportViewer stand-in) and Cert (over the iTextSharp stand-in).
 // FReport.RenderData asks for a file in a modal dialog, so the PDF tests take its two steps directly:
-// LocalReport.Render("PDF", null) and Cert.process. Cert is internal: it is reached by reflection.
+// LocalReport.Render("PDF", null) and Cert.process.
 public class ReportTests
 {
     static CReportData Data(ReportMode mode)
@@ -31,12 +30,11 @@ public class ReportTests
 
     static string Param(LocalReport report, string name) => report.GetParameters()[name].Values[0];
 
-    static object NewCert() => Activator.CreateInstance(typeof(FReport).Assembly.GetType("Cert.Cert"), true);
-
-    static object Call(object cert, string method, params object[] args)
+    static string Check(string file)
     {
-        cert.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(cert, args);
-        return args.Last();
+        string message;
+        new Cert.Cert().Check(file, out message);
+        return message;
     }
 
     [Fact]
@@ -79,11 +77,10 @@ public class ReportTests
             byte[] pdf;
             using (var form = new FReport())
                 pdf = Report(form, Data(ReportMode.ReportAllDays), new ReportConfig(ReportMode.ReportAllDays, ActionsMode.ActionsDisable, TimeMode.UTCTime)).Render("PDF", null);
-            var cert = NewCert();
-            Call(cert, "process", new MemoryStream(pdf), file);
+            new Cert.Cert().process(new MemoryStream(pdf), file);
             Assert.Equal(pdf, File.ReadAllBytes(file));
             Assert.StartsWith("%PDF-", System.Text.Encoding.ASCII.GetString(pdf, 0, 5));
-            Assert.Equal("Электронная цифровая подпись отсутствует", Call(cert, "Check", file, null));
+            Assert.Equal("Электронная цифровая подпись отсутствует", Check(file));
         }
         finally { File.Delete(file); }
     }
@@ -95,7 +92,7 @@ public class ReportTests
         try
         {
             File.WriteAllText(file, "not a report");
-            Assert.Equal("Ошибка проверки электронной цифровой подписи", Call(NewCert(), "Check", file, null));
+            Assert.Equal("Ошибка проверки электронной цифровой подписи", Check(file));
         }
         finally { File.Delete(file); }
     }
