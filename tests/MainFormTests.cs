@@ -143,4 +143,43 @@ public class MainFormTests : IDisposable
         Assert.Equal(5, again.Acs5002.ModbusAddress);
         Assert.Equal(meter.Port, ((CMediaOverIP.CMediaOverIPOptions)again.Parameters.Media.Options).PortN);
     }
+    /// <summary>Presses a button of the additional tab and waits for the status it ends with.</summary>
+    void Press(string button, string status)
+    {
+        Find<TabControl>("tabControl").SelectedTab = Find<TabPage>("tpAdditional");
+        Pump(() => Find<Button>(button).Enabled && form.taskState.Acs5002.SoftVersion == 130);
+        TaskState.StatusList.Clear();
+        Find<Button>(button).PerformClick();
+        Pump(() => TaskState.StatusList.Contains(status));
+    }
+
+    [Fact]
+    public void NewPasswordReplacesTheOldOneForBatteryReset()
+    {
+        Find<TextBox>("tbCurrentPassword").Text = "0";
+        Find<TextBox>("tbNewPassword").Text = "77";
+        Press("btnSetPassword", "Пароль успешно изменен");
+        Press("btnResetBattery", "Не удалось сбросить счетчик батареи");
+        Find<TextBox>("tbCurrentPassword").Text = "77";
+        Press("btnResetBattery", "Счетчик батареи сброшен в начальное состояние");
+    }
+
+    [Fact]
+    public void RestoreCodeFromTheRequestCodeResetsThePassword()
+    {
+        Press("btnReadRequest", "Код запроса прочитан");
+        ulong request = ulong.Parse(Find<TextBox>("tbRequestCode").Text, System.Globalization.NumberStyles.HexNumber);
+        // The stand-in's restore code for a request code is its complement.
+        Find<TextBox>("tbRestoreCode").Text = (~request).ToString("X16");
+        Press("btnRestorePassword", "Пароль сброшен в состояние по умолчанию");
+    }
+
+    [Fact]
+    public void BatteryDisconnectedFlagResetAndLicenceRefused()
+    {
+        Press("btnResetBatteryDisconnect", "Признак отключения батареи был сброшен");
+        Find<TextBox>("tbLicCode").Text = "0123456789ABCDEF";
+        Press("btnSendLic", "Лицензия записана");
+        Assert.Equal("Некорректный код лицензии (1)", Find<Label>("lblLicResult").Text);
+    }
 }
