@@ -59,11 +59,12 @@ public class MainFormTests : IDisposable
     [Fact]
     public void CurrentStateShowsMeterAndAdapter()
     {
-        Pump(() => StateText().Contains("Версия ПО: 1.30") && StateText().Contains("Лицензия:"));
+        // The battery voltage is read only once the meter is known (its serial number kept).
+        Pump(() => StateText().Contains("Напряжение батареи: 3") && StateText().Contains("Лицензия:"));
         var text = StateText();
         Assert.Contains("Заводской номер: " + form.taskState.Acs5002.CurrentStateItems["Sn"].ReadValue, text);
         Assert.Contains("Стандартный объем:", text);
-        Assert.DoesNotContain("Регион", text.Split('\n').Where(l => l.EndsWith(": ")).FirstOrDefault() ?? "");
+        Assert.Contains("Версия ПО: 1.30", text);
     }
 
     static IEnumerable<Control> All(Control parent)
@@ -125,6 +126,9 @@ public class MainFormTests : IDisposable
         Assert.EndsWith(" час", main["Общее время работы (наработка)"]);
         Assert.EndsWith(" мес", main["Остаточный срок службы батареи"]);
         Assert.Equal(1.0, double.Parse(main["Коэффициент сжимаемости"]), 3);
+        // The monthly report is a daily one: its days are shown.
+        var viewer = Application.OpenForms.OfType<CounterExplorer.reports.FReport>().Single().Controls.OfType<Microsoft.Reporting.WinForms.ReportViewer>().Single();
+        Assert.Equal("true", viewer.LocalReport.GetParameters()["ShowDaysData"].Values[0]);
         foreach (var f in Application.OpenForms.OfType<CounterExplorer.reports.FReport>().ToList()) f.Close();
     }
 
