@@ -17,7 +17,6 @@ namespace CounterExplorer
 
         private void InitializeComponent()
         {
-            this.components = new System.ComponentModel.Container();
             this.pnlTop = new System.Windows.Forms.FlowLayoutPanel();
             this.btnMedia = new System.Windows.Forms.Button();
             this.lblAddress = new System.Windows.Forms.Label();

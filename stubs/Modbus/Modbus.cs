@@ -14,7 +14,7 @@ namespace Modbus
 
 namespace Modbus.Data
 {
-    public enum ModbusDataType { HoldingRegister, InputRegister, INT16, FLOAT }
+    public enum ModbusDataType { HoldingRegister, InputRegister }
 }
 
 namespace Modbus.Utility
