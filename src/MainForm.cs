@@ -92,13 +92,19 @@ namespace CounterExplorer
             taskState.OnProgressStart = () => tspbProgress.Visible = true;
             taskState.OnProgressStop = () => tspbProgress.Visible = false;
             taskState.OnEnableSendControl = EnableSendControls;
-            taskState.OnCancelQueueCommands = () => { EnableSendControls(true); taskState.OnProgressStop(); };
+            taskState.OnCancelQueueCommands = () =>
+            {
+                EnableSendControls(true);
+                taskState.OnProgressStop();
+                if (plotForm != null && !plotForm.IsDisposed) plotForm.onBreakReport();
+            };
             taskState.OnWritePassword = WritePassword;
             taskState.OnShowWarning = message => MessageBox.Show(this, message, "Предупреждение", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             taskState.OnExceptionReport = message =>
             {
                 currentReport = null;
                 EnableSendControls(true);
+                if (plotForm != null && !plotForm.IsDisposed) plotForm.onBreakReport();
                 Trace.WriteLine(message);
                 MessageBox.Show(this, message, "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
             };
@@ -136,7 +142,7 @@ namespace CounterExplorer
             dtpDate1.Value = p.Date1.Year < 2000 ? DateTime.Today.AddDays(-7) : p.Date1;
             dtpDate2.Value = p.Date2.Year < 2000 ? DateTime.Today : p.Date2;
             cbActionsMode.Items.AddRange(new object[] { "Без событий", "Архив событий", "Регистр событий" });
-            cbActionsMode.SelectedIndex = Math.Min(Math.Max(p.ActionsMode, 0), 2);
+            cbActionsMode.SelectedIndex = p.ActionsMode;
             cbTimeMode.Items.AddRange(new object[] { "Местное", "UTC" });
             cbTimeMode.SelectedIndex = p.TimeMode == (int)TimeMode.UTCTime ? 1 : 0;
             SetHistory(cbPostavshik, p.Postavshiks, p.Postavshik);

@@ -8,6 +8,7 @@ using CounterExplorer.InspectorParameters;
 using CounterExplorer.MainExplorer.ProjectDescription;
 using MeterStandIn;
 using Xunit;
+using static Ui;
 
 /// <summary>
 /// The jobs that the main window joins, run through MainForm and TaskState against the meter
@@ -15,6 +16,8 @@ using Xunit;
 /// </summary>
 public class MainFormTests : IDisposable
 {
+    /// <summary>The serial number of the stand-in's meter at address 1.</summary>
+    internal const string MeterSn = "21050001";
     readonly MeterServer meter = new MeterServer();
     readonly MainForm form;
 
@@ -39,20 +42,11 @@ public class MainFormTests : IDisposable
         return (T)form.Controls.Find(name, true).Single();
     }
 
-    static void Pump(Func<bool> done, int seconds = 20)
-    {
-        var end = DateTime.Now.AddSeconds(seconds);
-        while (!done())
-        {
-            Assert.True(DateTime.Now < end, "timed out");
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
+    string StateText() => StateText(form);
 
-    string StateText()
+    internal static string StateText(Form form)
     {
-        return string.Join("\n", Find<TreeView>("tvCurrentState").Nodes.Cast<TreeNode>()
+        return string.Join("\n", ((TreeView)form.Controls.Find("tvCurrentState", true).Single()).Nodes.Cast<TreeNode>()
             .SelectMany(n => n.Nodes.Cast<TreeNode>()).Select(n => n.Text));
     }
 
@@ -62,7 +56,7 @@ public class MainFormTests : IDisposable
         // The battery voltage is read only once the meter is known (its serial number kept).
         Pump(() => StateText().Contains("Напряжение батареи: 3") && StateText().Contains("Лицензия:"));
         var text = StateText();
-        Assert.Contains("Заводской номер: " + form.taskState.Acs5002.CurrentStateItems["Sn"].ReadValue, text);
+        Assert.Contains("Заводской номер: " + MeterSn, text);
         Assert.Contains("Стандартный объем:", text);
         Assert.Contains("Версия ПО: 1.30", text);
     }
@@ -171,6 +165,9 @@ public class MainFormTests : IDisposable
     [Fact]
     public void RestoreCodeFromTheRequestCodeResetsThePassword()
     {
+        // A code that is not hex sends nothing and ends the command, so the buttons come back.
+        Find<TextBox>("tbRestoreCode").Text = "";
+        Press("btnRestorePassword", "Не удалось сбросить пароль");
         Press("btnReadRequest", "Код запроса прочитан");
         ulong request = ulong.Parse(Find<TextBox>("tbRequestCode").Text, System.Globalization.NumberStyles.HexNumber);
         // The stand-in's restore code for a request code is its complement.
@@ -179,11 +176,47 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void BatteryDisconnectedFlagResetAndLicenceRefused()
+    public void BatteryDisconnectedFlagReset()
     {
         Press("btnResetBatteryDisconnect", "Признак отключения батареи был сброшен");
+    }
+
+    [Fact]
+    public void LicenceCodeIsRefused()
+    {
         Find<TextBox>("tbLicCode").Text = "0123456789ABCDEF";
         Press("btnSendLic", "Лицензия записана");
         Assert.Equal("Некорректный код лицензии (1)", Find<Label>("lblLicResult").Text);
+    }
+
+    [Fact]
+    public void PlotWindowReadsTheChosenArchiveIntoTheDatabase()
+    {
+        Pump(() => form.taskState.Acs5002.CurrentStateItems["Sn"].ReadValueIsValid);
+        Archive.GetSns();
+        Archive.DeleteData(MeterSn, new[] { "month", "day", "hour" });
+        Find<Button>("btnPlots").PerformClick();
+        var plots = Application.OpenForms.OfType<PlotForm>().Single();
+        CheckBox Box(string name) => (CheckBox)plots.Controls.Find(name, true).Single();
+        var update = (Button)plots.Controls.Find("btnReadData", true).Single();
+        foreach (var name in new[] { "cbHour", "cbDay", "cbMonth" }) Box(name).Checked = false;
+        Assert.Equal("Предупреждение", AnswerMessageBox(update.PerformClick));
+
+        Box("cbMonth").Checked = true;
+        update.PerformClick();
+        Assert.False(update.Enabled);
+        Pump(() => update.Enabled, 120);
+        Assert.NotEmpty(Archive.GetDates(MeterSn, "month"));
+        Assert.Empty(Archive.GetDates(MeterSn, "day"));
+        // The window reloads its meter list.
+        Pump(() => ((ComboBox)plots.Controls.Find("cbSns", true).Single()).Items.Contains(MeterSn));
+
+        // With the meter gone the link does not open: the read is dropped and "Обновить" comes back.
+        meter.Dispose();
+        Pump(() => TaskState.StatusList.Any(m => m.StartsWith("Проверьте настройки подключения")));
+        update.PerformClick();
+        Assert.False(update.Enabled);
+        Pump(() => update.Enabled);
+        plots.Close();
     }
 }

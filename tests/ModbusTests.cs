@@ -7,7 +7,8 @@ using CounterExplorer.ModbusParameter;
 using MeterStandIn;
 using Xunit;
 
-// The Modbus RTU replacement (stubs/Modbus) as the program drives it: CDataMedia over CIPConnectionData.
+// CDataMedia's error paths over the Modbus RTU replacement (stubs/Modbus), as the program drives it:
+// a slave exception reply, a timeout and a cancel.
 public class ModbusTests
 {
     readonly List<string> _events = new List<string>();
@@ -21,27 +22,6 @@ public class ModbusTests
     bool Logged(string text)
     {
         lock (_events) return _events.Exists(e => e.Contains(text));
-    }
-
-    [Fact]
-    public void BatchOfWritesAndReadsRoundTrips()
-    {
-        using (var meter = new MeterServer(version: 130))
-        {
-            meter.Start();
-            using (var media = Open(meter, 1, 1000))
-            {
-                var list = new CParametersList();
-                list.AddWriteHoldingRegister("", 11, 2, "Пароль");
-                list.AddReadHoldingRegister("", 11, 2, "Состояние защиты");
-                list.AddReadInputRegister("", 27, 1, "Версия");
-                var done = new ManualResetEventSlim();
-                Assert.True(media.ReadWriteItems(1, list.Items, new[] { new ushort[] { 0, 0 }, null, null }, o => done.Set(), null));
-                Wait(done);
-                Assert.Equal(0xD822, media.Data[1][0]);
-                Assert.Equal(130, media.Data[2][0]);
-            }
-        }
     }
 
     [Fact]

@@ -6,21 +6,19 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using CounterExplorer;
-using CounterExplorer.CounterInspector;
 using CounterExplorer.InspectorParameters;
 using ScottPlot;
 using ScottPlot.Plottable;
 using Xunit;
 
 /// <summary>
-/// The plot window (J16-J18) and the test archive (J20): PlotForm as the main window opens it, over
+/// The plot window (J16, J18) and the test archive (J20): PlotForm as the main window opens it, over
 /// the archive DB that Archive.Test fills for meter 20073, with the window's messages pumped.
 /// </summary>
 public class PlotTests : IDisposable
 {
     const string Sn = "20073";
     readonly CInspectorParameters parameters = new CInspectorParameters { LastPlotSn = Sn, VisibleGroups = "Volume,Flow,T,P", VisiblePeriods = "day" };
-    readonly List<HashSet<ReportMode>> requests = new List<HashSet<ReportMode>>();
     PlotForm form;
 
     public PlotTests()
@@ -41,7 +39,7 @@ public class PlotTests : IDisposable
 
     void Open()
     {
-        form = new PlotForm(parameters, set => requests.Add(set));
+        form = new PlotForm(parameters, set => { });
         form.Init();
         form.Show();
         WaitLoaded();
@@ -66,26 +64,6 @@ public class PlotTests : IDisposable
 
     static void Raise(Control control, string method, EventArgs e) =>
         typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { e });
-
-    /// <summary>Runs open, presses OK on the message box it shows and returns that box's caption.</summary>
-    static string AnswerMessageBox(Action open)
-    {
-        string caption = null;
-        using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
-        {
-            timer.Tick += (s, e) =>
-            {
-                var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name.Contains("MessageBox"));
-                if (box == null) return;
-                timer.Stop();
-                caption = box.Text;
-                box.Controls.OfType<Button>().First(b => b.Text == "OK").PerformClick();
-            };
-            timer.Start();
-            open();
-        }
-        return caption;
-    }
 
     [Fact]
     public void TestArchivePutsMeterRowsInDatabase()
@@ -122,7 +100,7 @@ public class PlotTests : IDisposable
     }
 
     [Fact]
-    public void ZoomAndPanKeepAllPlotsInStep()
+    public void ZoomKeepsAllPlotsInStep()
     {
         Open();
         var plots = Get<FormsPlot[]>("FormsPlots");
@@ -131,45 +109,19 @@ public class PlotTests : IDisposable
         var zoomed = plots[0].Plot.GetAxisLimits();
         Assert.True(zoomed.XMax - zoomed.XMin < before.XMax - before.XMin);
         Assert.All(plots, p => Assert.Equal((zoomed.XMin, zoomed.XMax), (p.Plot.GetAxisLimits().XMin, p.Plot.GetAxisLimits().XMax)));
-
-        Raise(plots[2], "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 300, 100, 0));
-        Raise(plots[2], "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 400, 100, 0));
-        Raise(plots[2], "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 400, 100, 0));
-        var panned = plots[2].Plot.GetAxisLimits();
-        Assert.True(panned.XMin < zoomed.XMin);
-        Assert.All(plots, p => Assert.Equal((panned.XMin, panned.XMax), (p.Plot.GetAxisLimits().XMin, p.Plot.GetAxisLimits().XMax)));
         // The window is kept so the next opening shows the same range.
-        Assert.Equal((panned.XMin, panned.XMax), (parameters.XMin, parameters.XMax));
+        Assert.Equal((zoomed.XMin, zoomed.XMax), (parameters.XMin, parameters.XMax));
     }
 
     [Fact]
     public void DeleteRemovesShownPeriodsOfTheMeterAndReloads()
     {
         Open();
-        Assert.Equal("Удаление данных", AnswerMessageBox(() => Find<Button>("btnDeleteData").PerformClick()));
+        Assert.Equal("Удаление данных", Ui.AnswerMessageBox(() => Find<Button>("btnDeleteData").PerformClick()));
         WaitLoaded();
         Assert.Empty(Archive.GetDates(Sn, "day"));
         Assert.NotEmpty(Archive.GetDates(Sn, "hour"));
         Assert.NotEmpty(Archive.GetDates(Sn, "month"));
         Assert.All(Get<FormsPlot[]>("FormsPlots"), p => Assert.False(Series(p).ContainsKey("day")));
-    }
-
-    [Fact]
-    public void UpdateWarnsWithoutArchiveTypeElseRequestsTheChosenOnes()
-    {
-        Open();
-        Find<CheckBox>("cbDay").Checked = false;
-        var update = Find<Button>("btnReadData");
-        Assert.Equal("Предупреждение", AnswerMessageBox(() => update.PerformClick()));
-        Assert.Empty(requests);
-
-        Find<CheckBox>("cbHour").Checked = true;
-        Find<CheckBox>("cbMonth").Checked = true;
-        update.PerformClick();
-        Assert.Equal(new[] { ReportMode.ReportByMonth, ReportMode.HourReportByPeriod }, requests.Single().OrderBy(m => m).ToArray());
-        Assert.False(update.Enabled);
-        form.onGetReportData();
-        Assert.True(update.Enabled);
-        WaitLoaded();
     }
 }

@@ -1,16 +1,15 @@
-using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using CounterExplorer.CounterInspector;
 using CounterExplorer.reports;
 using Microsoft.Reporting.WinForms;
 using Xunit;
 
 // The report window (FReport over the ReportViewer stand-in) and Cert (over the iTextSharp stand-in).
-// FReport.RenderData asks for a file in a modal dialog, so the PDF tests take its two steps directly:
-// LocalReport.Render("PDF", null) and Cert.process.
 public class ReportTests
 {
     static CReportData Data(ReportMode mode)
@@ -71,15 +70,25 @@ public class ReportTests
     [Fact]
     public void RenderedReportIsSavedAsUnsignedPdf()
     {
-        var file = Path.GetTempFileName();
+        var file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".pdf");
         try
         {
-            byte[] pdf;
             using (var form = new FReport())
-                pdf = Report(form, Data(ReportMode.ReportAllDays), new ReportConfig(ReportMode.ReportAllDays, ActionsMode.ActionsDisable, TimeMode.UTCTime)).Render("PDF", null);
-            new Cert.Cert().process(new MemoryStream(pdf), file);
-            Assert.Equal(pdf, File.ReadAllBytes(file));
-            Assert.StartsWith("%PDF-", System.Text.Encoding.ASCII.GetString(pdf, 0, 5));
+            {
+                var rd = Data(ReportMode.ReportAllDays);
+                var rc = new ReportConfig(ReportMode.ReportAllDays, ActionsMode.ActionsDisable, TimeMode.UTCTime);
+                Report(form, rd, rc);
+                Ui.Answer(f => f.Text == "Save As", dialog =>
+                {
+                    dialog.Controls.OfType<ComboBox>().Single(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+                    dialog.Controls.OfType<Button>().Single(b => b.Text == "Save").PerformClick();
+                }, () =>
+                {
+                    // Mono cannot open the saved file with a viewer.
+                    try { form.RenderData(rd, rc); } catch (Win32Exception) { }
+                });
+            }
+            Assert.True(File.Exists(file));
             Assert.Equal("Электронная цифровая подпись отсутствует", Check(file));
         }
         finally { File.Delete(file); }

@@ -1249,7 +1249,7 @@ namespace CounterExplorer.InspectorParameters
 
     /// <summary>
     /// The restore code is parsed as hex and sent with the same word order and byte swap as the
-    /// request code. Text that is not valid hex sends nothing and never calls OnEnd.
+    /// request code. Text that is not valid hex sends nothing and ends the command as failed.
     /// </summary>
     public void WriteRestorePassword(CDataMedia dataMedia, String restorePassword, EventOnEnd onEnd)
     {
@@ -1268,6 +1268,7 @@ namespace CounterExplorer.InspectorParameters
         , (obj) => OnEnd(true));
 
       }
+      else OnEnd(false);
     }
 
     /// <summary>

@@ -23,7 +23,6 @@ namespace MeterStandIn
         // Stored holding values: 8..9 pressure, 10 Z, 25 time zone (minutes), 27..28 gas day (UTC), 119, 124..127.
         // The clock runs in UTC: input 10..15 show it with the time zone, input 28..33 and holding 104..109 as UTC.
         readonly ushort[] _h = new ushort[128];
-        readonly ushort[] _lic = new ushort[8], _adTime = new ushort[6];
         readonly List<(DateTime T, int Code)> _events = new List<(DateTime, int)>(); // newest first, 100 kept
         int _password, _restores, _licRefused;
         bool _unlocked, _batteryOff = true, _pcTime, _ntpTime;
@@ -239,9 +238,6 @@ namespace MeterStandIn
                 case 21: return g / 60;
                 case 22: return g % 60;
                 case 119: return _gv < 72 ? -1 : _h[119];
-                case 120: return 0;
-                case 121: return _gv < 88 ? -1 : _hourDate.Year;
-                case 122: return _gv < 88 ? -1 : _hourDate.Month << 8 | _hourDate.Day;
                 case 124: case 125: case 126: return _gv < 113 ? -1 : _h[r];
                 case 127: return _gv < 128 ? -1 : _h[127];
             }
@@ -398,7 +394,7 @@ namespace MeterStandIn
         // The adapter: no licence (date and period 0, no operations), every licence code refused (269 reads 1).
         int AdapterRead(bool input, int r)
         {
-            if (!input) return r >= 272 && r < 280 ? _lic[r - 272] : r >= 281 && r < 287 ? _adTime[r - 281] : -1;
+            if (!input) return -1;
             // Error bits: 0 licence period over by PC time, 2 PC time not given, 5 no NTP time.
             int[] regs = { 0, 0, 0, 0, (_pcTime ? 1 : 4) | (_ntpTime ? 0 : 32), Math.Min(_licRefused, 255), 0, 0,
                 AdapterSn & 0xFFFF, AdapterSn >> 16, 2, 3, 1, 1 };
@@ -409,13 +405,11 @@ namespace MeterStandIn
         {
             if (a == 272 && v.Length == 8)
             {
-                v.CopyTo(_lic, 0);
                 _licRefused++;
                 return 0;
             }
             if (a == 281 && (v.Length == 3 || v.Length == 6))
             {
-                v.CopyTo(_adTime, 0);
                 _pcTime = true;
                 _ntpTime = v.Length == 6;
                 return 0;

@@ -9,13 +9,13 @@ using System.Windows.Forms;
 
 namespace Microsoft.Reporting.WinForms
 {
-    public enum ProcessingMode { Local, Remote }
+    public enum ProcessingMode { Local }
 
     public class ReportParameter
     {
         public ReportParameter(string name, params string[] values) { Name = name; Values = values; }
-        public string Name { get; set; }
-        public string[] Values { get; set; }
+        public string Name { get; }
+        public string[] Values { get; }
     }
 
     public class ReportParameterInfo

@@ -25,17 +25,11 @@ namespace ScottPlot
         }
     }
 
-    public class LegendItem
-    {
-        public string Label;
-        public Color Color;
-    }
+    public class LegendItem { }
 
     /// <summary>Figure size, data area and axis limits: maps data to pixels and back.</summary>
     public class PlotDimensions
     {
-        public float Width { get; }
-        public float Height { get; }
         public float DataOffsetX { get; }
         public float DataOffsetY { get; }
         public float DataWidth { get; }
@@ -47,7 +41,7 @@ namespace ScottPlot
 
         public PlotDimensions(float width, float height, float left, float top, float right, float bottom, AxisLimits l)
         {
-            Width = width; Height = height; DataOffsetX = left; DataOffsetY = top;
+            DataOffsetX = left; DataOffsetY = top;
             DataWidth = Math.Max(1, width - left - right);
             DataHeight = Math.Max(1, height - top - bottom);
             XMin = l.XMin; XMax = l.XMax; YMin = l.YMin; YMax = l.YMax;
@@ -129,11 +123,8 @@ namespace ScottPlot.Plottable
     public interface IPlottable
     {
         bool IsVisible { get; set; }
-        int XAxisIndex { get; set; }
-        int YAxisIndex { get; set; }
         void Render(PlotDimensions dims, Bitmap bmp, bool lowQuality = false);
         void ValidateData(bool deep = false);
-        LegendItem[] GetLegendItems();
         AxisLimits GetAxisLimits();
     }
 
@@ -148,8 +139,6 @@ namespace ScottPlot.Plottable
         public float MarkerSize { get; set; }
         public MarkerShape MarkerShape { get; set; }
         public bool IsVisible { get; set; } = true;
-        public int XAxisIndex { get; set; }
-        public int YAxisIndex { get; set; }
 
         public ScatterPlot(double[] xs, double[] ys)
         {
@@ -163,8 +152,6 @@ namespace ScottPlot.Plottable
             if (Xs.Length != Ys.Length)
                 throw new InvalidOperationException("Xs and Ys must have the same length");
         }
-
-        public LegendItem[] GetLegendItems() => new[] { new LegendItem { Label = Label, Color = Color } };
 
         public AxisLimits GetAxisLimits() => Xs.Length == 0
             ? new AxisLimits(double.NaN, double.NaN, double.NaN, double.NaN)
@@ -215,11 +202,8 @@ namespace ScottPlot.Plottable
         public float MarkerSize { get; set; }
         public MarkerShape MarkerShape { get; set; }
         public bool IsVisible { get; set; } = true;
-        public int XAxisIndex { get; set; }
-        public int YAxisIndex { get; set; }
 
         public void ValidateData(bool deep = false) { }
-        public LegendItem[] GetLegendItems() => new LegendItem[0];
         public AxisLimits GetAxisLimits() => new AxisLimits(X, X, Y, Y);
 
         public void Render(PlotDimensions dims, Bitmap bmp, bool lowQuality = false)

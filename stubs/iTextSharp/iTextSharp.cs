@@ -138,7 +138,7 @@ namespace iTextSharp.text.pdf
 
 namespace iTextSharp.text.pdf.security
 {
-    public enum CryptoStandard { CMS, CADES }
+    public enum CryptoStandard { CADES }
 
     public interface IExternalSignature { }
 
