@@ -26,7 +26,8 @@ public class MainFormTests : IDisposable
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         meter.Start();
         form = new MainForm();
-        form.taskState.Parameters.Media = new CMediaOverIP(new CMediaOverIP.CMediaOverIPOptions { Port = meter.Port.ToString() });
+        // The stand-in answers at once: a short socket timeout keeps reads that get no answer short.
+        form.taskState.Parameters.Media = new CMediaOverIP(new CMediaOverIP.CMediaOverIPOptions { Port = meter.Port.ToString(), SocketTimeout = "300" });
         form.Show();
         Find<NumericUpDown>("nudAddress").Value = 1;
     }
@@ -168,6 +169,10 @@ public class MainFormTests : IDisposable
         // A code that is not hex sends nothing and ends the command, so the buttons come back.
         Find<TextBox>("tbRestoreCode").Text = "";
         Press("btnRestorePassword", "Не удалось сбросить пароль");
+        // No meter answers at address 5: the read fails and ends its command.
+        Find<NumericUpDown>("nudAddress").Value = 5;
+        Press("btnReadRequest", "Не удалось прочитать код запроса");
+        Find<NumericUpDown>("nudAddress").Value = 1;
         Press("btnReadRequest", "Код запроса прочитан");
         ulong request = ulong.Parse(Find<TextBox>("tbRequestCode").Text, System.Globalization.NumberStyles.HexNumber);
         // The stand-in's restore code for a request code is its complement.

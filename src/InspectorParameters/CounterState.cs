@@ -1226,7 +1226,7 @@ namespace CounterExplorer.InspectorParameters
 
     /// <summary>
     /// Reads a 64-bit request code from registers 100..103, each word byte-swapped and the first
-    /// word highest, and shows it as hex. If the read fails, OnEnd is never called.
+    /// word highest, and shows it as hex. If the read fails, the command ends as failed.
     /// </summary>
     public void ReadRequestPassword(CDataMedia dataMedia, EventOnEnd onEnd)
     {
@@ -1244,6 +1244,7 @@ namespace CounterExplorer.InspectorParameters
             _RequestPassword = requestCode.ToString("X8");
             OnEnd(true);
           }
+          else OnEnd(false);
         });
     }
 
