@@ -412,9 +412,9 @@ namespace CounterExplorer
             CounterInspector.CReportData rd)
         {
             int sn;
-            // Nothing is saved when the serial is missing or is not an int. If no entry has this
-            // description, FirstOrDefault yields null and reading Value throws.
-            if (!int.TryParse(rd.MainDatas.FirstOrDefault(item => item.Description == "Серийный номер счетчика").Value, out sn))
+            // Nothing is saved when the serial is missing or is not an int, including when no
+            // entry has this description.
+            if (!int.TryParse(rd.MainDatas.FirstOrDefault(item => item.Description == "Серийный номер счетчика")?.Value, out sn))
                 return;
             using (SQLiteWrapper sqlite = new SQLiteWrapper(DataBaseFileName()))
             {

@@ -76,7 +76,7 @@ namespace CounterExplorer
                 fieldsString[ii++] = item.Name + " " + (typeCode == TypeCode.Double ? "real" : (IsIntegerSQLiteType(typeCode) ? "INTEGER" : "TEXT"));
             }
 
-            SQLiteCommand sql_cmd = sqlite_conn.CreateCommand();
+            using SQLiteCommand sql_cmd = sqlite_conn.CreateCommand();
             sql_cmd.CommandText = "CREATE TABLE IF NOT EXISTS " + tableName + " (" + (string.Join(",", fieldsString)) + ")";
             sql_cmd.ExecuteNonQuery();
 
@@ -88,7 +88,7 @@ namespace CounterExplorer
 
         public void DeleteData(string tableName, string sql = "")
         {
-            SQLiteCommand sql_cmd = sqlite_conn.CreateCommand();
+            using SQLiteCommand sql_cmd = sqlite_conn.CreateCommand();
             // sql is appended verbatim, for example a WHERE clause. An empty sql deletes every
             // row.
             sql_cmd.CommandText = "DELETE FROM " + tableName + " " + sql;
@@ -105,9 +105,9 @@ namespace CounterExplorer
             var type = typeof(T);
 
             var items = new List<T>();
-            SQLiteCommand sql_cmd = sqlite_conn.CreateCommand();
+            using SQLiteCommand sql_cmd = sqlite_conn.CreateCommand();
             sql_cmd.CommandText = "SELECT " + selectColumns + " FROM " + TableName + " " + sql;
-            SQLiteDataReader sqlite_datareader = sql_cmd.ExecuteReader();
+            using SQLiteDataReader sqlite_datareader = sql_cmd.ExecuteReader();
 
             var fields = type.GetFields();
             while (sqlite_datareader.Read()) // Read() returns true if there is still a result line to read
@@ -187,12 +187,13 @@ namespace CounterExplorer
                 keys[p] = data[0][p].Key;
 
             string qh = "INSERT OR REPLACE INTO " + TableName + "(" + (string.Join(",", keys)) + ")  VALUES";
-            SQLiteCommand tr = sqlite_conn.CreateCommand();
+            using SQLiteCommand tr = sqlite_conn.CreateCommand();
 
             // Writes up to 100 rows per statement. Parameters are named @<column><slot in batch>,
-            // e.g. @Value0 to @Value99.
+            // e.g. @Value0 to @Value99, and are cleared before each batch.
             for (int r = 0; r < data.Count;)
             {
+                tr.Parameters.Clear();
                 var sb = new System.Text.StringBuilder(qh, 30000);
                 for (int p = 0; p < 100; p++)
                 {

@@ -62,6 +62,16 @@ public class MainFormTests : IDisposable
         Assert.Contains("Версия ПО: 1.30", text);
     }
 
+    [Fact]
+    public void G60MeterShowsStandardFlowOnTheScaleOfItsWorkFlow()
+    {
+        meter.Size = 8;
+        var items = form.taskState.Acs5002.CurrentStateItems;
+        Pump(() => items["SizeType"].ReadValue == "G60" && items["StandartFlow"].ReadValueIsValid);
+        double Flow(string key) => double.Parse(items[key].ReadValue.Split(' ')[0]);
+        Assert.InRange(Flow("StandartFlow") / Flow("WorkFlow"), 0.5, 2);
+    }
+
     static IEnumerable<Control> All(Control parent)
     {
         return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));

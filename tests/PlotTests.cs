@@ -75,6 +75,10 @@ public class PlotTests : IDisposable
         // another, the more the closer the test runs to that boundary.
         Assert.InRange(volume.First(s => s.Period == "day").X.Length, 150, 300);
         Assert.InRange(volume.First(s => s.Period == "hour").X.Length, 3600, 7200);
+        // A report whose main data has no serial number is not saved.
+        var sns = Archive.GetSns();
+        Archive.SaveReportDataToDB(new CounterExplorer.CounterInspector.CReportData(CounterExplorer.CounterInspector.ReportMode.ReportAllDays));
+        Assert.Equal(sns, Archive.GetSns());
     }
 
     [Fact]

@@ -618,7 +618,7 @@ namespace CounterExplorer.InspectorParameters
         {
           // A negative temperature becomes its two's-complement register value, e.g. -40.0 becomes
           // -400, which is 0xFE70.
-          ushort value = (ushort)Math.Round(Params["TemperatureDef"].GetWriteValue<double>() * 10.0);
+          ushort value = unchecked((ushort)(short)Math.Round(Params["TemperatureDef"].GetWriteValue<double>() * 10.0));
           dataList.Add(new[] { value });
           parameters.AddWriteHoldingRegister("TemperatureDef", 127, 1, "Подстановочное значение температуры");
         }
@@ -1183,15 +1183,15 @@ namespace CounterExplorer.InspectorParameters
 
           if (data.Count() >= 5)
           {
-            // The flow scale follows the size name. "G100" parses to 100, above 60, so it is read
-            // in thousandths, while G40 and below use millionths.
+            // The flow scale follows the size name, as for the work flow: "G60" parses to 60, above
+            // 40, so it is read in thousandths, while G40 and below use millionths.
             double multiplier = 1000000.0;
             String standartFlow = CurrentStateItems["SizeType"].ReadValueIsValid ? CurrentStateItems["SizeType"].ReadValue : "";
             if (standartFlow.Length > 1)
             {
               double dn = 0.0;
               double.TryParse(standartFlow.Substring(1), out dn);
-              if (dn > 60) multiplier = 1000.0;
+              if (dn > 40) multiplier = 1000.0;
             }
             
             double standartValue = (data[3] | (data[4] << 16)) / multiplier;
@@ -1218,7 +1218,7 @@ namespace CounterExplorer.InspectorParameters
             CurrentStateItems["Pressure"].ReadValue = pressure.ToString() + " Па";
             CurrentStateItems["Pressure"].NotAvailable = false;
           }
-          else CurrentStateItems["Pressure"].NotAvailable = false;
+          else CurrentStateItems["Pressure"].NotAvailable = true;
         }
       }
       finally { OnEnd(true); }

@@ -80,10 +80,11 @@ namespace CounterExplorer.InspectorParameters
                 CInspectorParameters parameters;
                 if (File.Exists(dirPath))
                 {
-                    StreamReader sr = new StreamReader(dirPath);
-                    System.Xml.Serialization.XmlSerializer xs = new System.Xml.Serialization.XmlSerializer(typeof(CInspectorParameters));
-                    parameters = (CInspectorParameters)xs.Deserialize(sr);
-                    sr.Close();
+                    using (StreamReader sr = new StreamReader(dirPath))
+                    {
+                        System.Xml.Serialization.XmlSerializer xs = new System.Xml.Serialization.XmlSerializer(typeof(CInspectorParameters));
+                        parameters = (CInspectorParameters)xs.Deserialize(sr);
+                    }
                 }
                 else
                     parameters = Default();
@@ -121,11 +122,12 @@ namespace CounterExplorer.InspectorParameters
             try
             {
                 Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\CounterInspector");
-                StreamWriter sw = new StreamWriter(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\CounterInspector\\inspectorProperties.xml");
-                System.Xml.Serialization.XmlSerializer xs = new System.Xml.Serialization.XmlSerializer(typeof(CInspectorParameters));
-                xs.Serialize(sw, this);
-                sw.Flush();
-                sw.Close();
+                using (StreamWriter sw = new StreamWriter(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\CounterInspector\\inspectorProperties.xml"))
+                {
+                    System.Xml.Serialization.XmlSerializer xs = new System.Xml.Serialization.XmlSerializer(typeof(CInspectorParameters));
+                    xs.Serialize(sw, this);
+                    sw.Flush();
+                }
             }
             catch (Exception)
             {
@@ -860,19 +862,19 @@ namespace CounterExplorer.InspectorParameters {
         /// <param name="isOk">Выполнена вполном объеме или нет</param>
         void OnEndReadCurrentState(bool isOk)
         {
-            // These queue changes run on the calling thread. The task flag is cleared only inside
-            // Sync, so WorkLoop cannot start while the queue is being modified.
-            if (!isOk)
-                InsertFirstComandsIfFirstAdd(Cmd.ReadVersion);
-            // The parameter read is queued once after FirstInit. Later reads come only from tab
-            // changes and writes.
-            if (NeedUpdateReadParam)
-            {
-                NeedUpdateReadParam = false;
-                AddComandsIfFirstAdd(Cmd.ReadParams);    //Поточно
-            }
+            // The callback comes on the device thread; the queue is changed only on the UI thread,
+            // where every other user of it runs, so the changes below are made inside Sync.
             Sync(() =>
             {
+                if (!isOk)
+                    InsertFirstComandsIfFirstAdd(Cmd.ReadVersion);
+                // The parameter read is queued once after FirstInit. Later reads come only from tab
+                // changes and writes.
+                if (NeedUpdateReadParam)
+                {
+                    NeedUpdateReadParam = false;
+                    AddComandsIfFirstAdd(Cmd.ReadParams);    //Поточно
+                }
                 if (isOk) ClearStatus();
                 OnReadCurrentState(isOk);
                 if (Acs5002.NeedUpdateSoftVersion)
@@ -1012,7 +1014,7 @@ namespace CounterExplorer.InspectorParameters {
         public void LoadParams()
         {
             //Устанавливаем глобальные параметры
-            Acs5002.Params["TemperatureDef"].SetWriteValue<int>(Parameters.TemperatureDef == 0 ? 0 : 1);
+            Acs5002.Params["TemperatureDef"].SetWriteValue<double>(Parameters.TemperatureDef);
             Acs5002.Params["TimeZone"].SetWriteValue<int>(Parameters.TimeZone);
             // GasDay is in minutes from midnight and is carried as a time of day on a fixed date:
             // 720 gives 2000-01-01 12:00.
@@ -1080,7 +1082,6 @@ namespace CounterExplorer.InspectorParameters {
                            WorkLoop();
                        }))
                 {
-                    ClearTask(ModbusTask.WaitCmd);
                     OnEnableSendControl(true);
                 }
             }

@@ -17,6 +17,7 @@ namespace MeterStandIn
         const int FaultSeconds = 12000, Temp = 125, AdapterSn = 310245; // Temp in tenths of a degree
 
         public bool Sensor;
+        public int Size = 2; // size index: G4; from G60 (8) on flows are in thousandths
         byte _addr;
         readonly int _ver, _gv; // reported version; version whose registers exist (101 is a 55 without flags)
         readonly int _sn;
@@ -122,14 +123,15 @@ namespace MeterStandIn
             Add32(m, (long)Math.Round(k * 1000));
             m.Add(Temp);
             Add32(m, (long)vw); Add32(m, Frac(vw, 1e9));
-            Add32(m, (long)(q * 1e6));
-            m.Add(2); // size index: G4
+            double fs = Size > 7 ? 1e3 : 1e6;
+            Add32(m, (long)(q * fs));
+            m.Add(Size);
             m.Add(_ver);
             AddTime(m, u);
             Add32(m, Pressure);
             m.Add(3650 - 3 * BatteryMonths(u));
             m.Add(HwFlags); m.Add(0x1205); m.Add(1); // flags, extended flags (ARU, TDC, 2 channels, HS00C55G), region
-            Add32(m, (long)(k * q * 1e6));
+            Add32(m, (long)(k * q * fs));
             m.Add((int)Math.Round(Z * 10000));
             return m;
         }

@@ -25,6 +25,9 @@ namespace MeterStandIn
         // With a pressure sensor the meter measures pressure and offers Pc/Xa/Xy instead of pressure/Z.
         public bool PressureSensor { get { return _meter.Sensor; } set { _meter.Sensor = value; } }
 
+        // The size index (input 26): 2 is G4, 8 is G60.
+        public int Size { get { return _meter.Size; } set { _meter.Size = value; } }
+
         public int Port { get { return _port; } }
 
         public void Start()
