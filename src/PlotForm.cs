@@ -182,6 +182,7 @@ namespace CounterExplorer
                 double asMaxX = prevAxisLimits.XMax;
                 double deltaMax = Parameters.XMax - asMaxX;
                 if (deltaMax > 0 && got_max > asMaxX) asMaxX = got_max;
+                deltaMax = Parameters.XMax - asMaxX;
                 if (deltaMax > 0)
                 {
                     Parameters.XMax = asMaxX;
@@ -262,6 +263,7 @@ namespace CounterExplorer
                     need_refr = true;
                     HighlightedPoints[fp].IsVisible = false;
                 }
+                LastHighlightedPoints.Remove(fp);
                 if (need_refr)
                 {
                     fp.Refresh(false, false);
@@ -335,9 +337,11 @@ namespace CounterExplorer
                         return;
                     }
                 }
-                if (HighlightedPoints.ContainsKey(fp))
+                if (HighlightedPoints.ContainsKey(fp) && HighlightedPoints[fp].IsVisible)
                 {
                     HighlightedPoints[fp].IsVisible = false;
+                    Tolltips[fp].IsVisible = false;
+                    LastHighlightedPoints.Remove(fp);
                     fp.Refresh(false, false);
                 }
             }
@@ -377,6 +381,7 @@ namespace CounterExplorer
         private void UpdatePlots()
         {
             if (this.IsDisposed || IsUpdatedPlots) return;
+            Archive.GetDates(Parameters.LastPlotSn, "day");
             IsUpdatedPlots = true;
             // The period check boxes are detached while plots are rebuilt so that setting them
             // cannot reach cbHour_CheckedChanged with half-built state. They are reattached only
@@ -384,7 +389,6 @@ namespace CounterExplorer
             cbHour.CheckedChanged -= new EventHandler(cbHour_CheckedChanged);
             cbDay.CheckedChanged -= new EventHandler(cbHour_CheckedChanged);
             cbMonth.CheckedChanged -= new EventHandler(cbHour_CheckedChanged);
-            Archive.GetDates(Parameters.LastPlotSn, "day");
             Task
             .Factory
             .StartNew(() =>
@@ -394,52 +398,62 @@ namespace CounterExplorer
             })
             .ContinueWith((res) =>
             {
-                if (!this.IsDisposed)
+                try
                 {
-                    flowLayoutPanel.Controls.Clear();
-                    // The old array is cleared before the lookup entries are removed, so
-                    // OnAxesChanged ignores any events raised meanwhile.
-                    if (FormsPlots != null)
-                    {
-                        var old = FormsPlots;
-                        FormsPlots = null;
-                        foreach (var pl in old)
-                            RemovePlot(pl);
-                    }
-                    List<FormsPlot> l = new List<FormsPlot>();
-                    int countVisiblePlot = 0;
-                    foreach (Archive.PlotData data in res.Result)
-                    {
-                        if (VisibleGroups.Contains(data.Name)) countVisiblePlot++;
-                    }
-                    // The height is computed before any plot is created, because CreatePlot sizes
-                    // each plot as it is built.
-                    int plotHeight = calcPlotHeight(res.Result.Length, countVisiblePlot);
-                    foreach (var data in res.Result)
-                    {
-                        var fp = CreatePlot(data, plotHeight);
-                        if (fp != null)
-                        {
-                            l.Add(fp);
-                            fp.RefreshRequest(ScottPlot.RenderType.LowQualityThenHighQualityDelayed);
-                        }
-                    }
                     if (!this.IsDisposed)
                     {
-                        FormsPlots = l.ToArray();
-                        this.Show();
-                        foreach (var fp in FormsPlots)
+                        flowLayoutPanel.Controls.Clear();
+                        // The old array is cleared before the lookup entries are removed, so
+                        // OnAxesChanged ignores any events raised meanwhile.
+                        if (FormsPlots != null)
                         {
-                            fp.Width = flowLayoutPanel.Width - 32;
-                            fp.Refresh(false, false);
+                            var old = FormsPlots;
+                            FormsPlots = null;
+                            foreach (var pl in old)
+                                RemovePlot(pl);
+                        }
+                        List<FormsPlot> l = new List<FormsPlot>();
+                        int countVisiblePlot = 0;
+                        foreach (Archive.PlotData data in res.Result)
+                        {
+                            if (VisibleGroups.Contains(data.Name)) countVisiblePlot++;
+                        }
+                        // The height is computed before any plot is created, because CreatePlot sizes
+                        // each plot as it is built.
+                        int plotHeight = calcPlotHeight(res.Result.Length, countVisiblePlot);
+                        foreach (var data in res.Result)
+                        {
+                            var fp = CreatePlot(data, plotHeight);
+                            if (fp != null)
+                            {
+                                l.Add(fp);
+                                fp.RefreshRequest(ScottPlot.RenderType.LowQualityThenHighQualityDelayed);
+                            }
+                        }
+                        if (!this.IsDisposed)
+                        {
+                            FormsPlots = l.ToArray();
+                            this.Show();
+                            foreach (var fp in FormsPlots)
+                            {
+                                fp.Width = flowLayoutPanel.Width - 32;
+                                fp.Refresh(false, false);
+                            }
                         }
                     }
-                    cbHour.CheckedChanged += new EventHandler(cbHour_CheckedChanged);
-                    cbDay.CheckedChanged += new EventHandler(cbHour_CheckedChanged);
-                    cbMonth.CheckedChanged += new EventHandler(cbHour_CheckedChanged);
                 }
-                // The flag is reset even when the form is disposed, so it never stays set.
-                IsUpdatedPlots = false;
+                finally
+                {
+                    if (!this.IsDisposed)
+                    {
+                        cbHour.CheckedChanged += new EventHandler(cbHour_CheckedChanged);
+                        cbDay.CheckedChanged += new EventHandler(cbHour_CheckedChanged);
+                        cbMonth.CheckedChanged += new EventHandler(cbHour_CheckedChanged);
+                    }
+                    // The flag is reset even when the form is disposed or the load failed, so it
+                    // never stays set.
+                    IsUpdatedPlots = false;
+                }
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }
         private void cbSns_SelectedIndexChanged(object sender, EventArgs e)
@@ -462,20 +476,26 @@ namespace CounterExplorer
             })
             .ContinueWith((res) =>
             {
-                if (!this.IsDisposed)
+                try
                 {
-                    cbSns.Items.Clear();
-                    cbSns.Items.AddRange(res.Result);
-                    var idx = cbSns.Items.IndexOf(Parameters.LastPlotSn);
-                    // Setting SelectedIndex may raise cbSns_SelectedIndexChanged, which already
-                    // starts UpdatePlots. The call below then returns because of the
-                    // IsUpdatedPlots flag. When the index does not change, the event is not raised
-                    // and that call does the load. The stored serial is kept if it is listed;
-                    // otherwise the first item is chosen.
-                    if (cbSns.Items.Count > 0) cbSns.SelectedIndex = idx < 0 ? 0 : idx;
-                    UpdatePlots();
+                    if (!this.IsDisposed)
+                    {
+                        cbSns.Items.Clear();
+                        cbSns.Items.AddRange(res.Result);
+                        var idx = cbSns.Items.IndexOf(Parameters.LastPlotSn);
+                        // Setting SelectedIndex may raise cbSns_SelectedIndexChanged, which already
+                        // starts UpdatePlots. The call below then returns because of the
+                        // IsUpdatedPlots flag. When the index does not change, the event is not raised
+                        // and that call does the load. The stored serial is kept if it is listed;
+                        // otherwise the first item is chosen.
+                        if (cbSns.Items.Count > 0) cbSns.SelectedIndex = idx < 0 ? 0 : idx;
+                        UpdatePlots();
+                    }
                 }
-                IsUpdatedSn = false;
+                finally
+                {
+                    IsUpdatedSn = false;
+                }
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }
         /// <summary>

@@ -136,7 +136,7 @@ namespace CounterExplorer
             // top starts MargingBottom under the point.
             PointF pt2 = new PointF(pt.X - textWidth / 2 - Padding + tooltipOffsetX, pt.Y - textHeight / 2 - Padding + (Padding + textHeight / 2 + ptMargin) * dy);
             PointF pt3 = new PointF(pt2.X + tooltipOffsetX, pt2.Y - Padding * 2 - textHeight);
-            GraphicsPath path = RoundedRect(new Rectangle(new System.Drawing.Point((int)pt2.X, (int)pt2.Y), new System.Drawing.Size((int)(textWidth + 2 * Padding), (int)(textHeight + 2 * Padding))), 4);
+            using GraphicsPath path = RoundedRect(new Rectangle(new System.Drawing.Point((int)pt2.X, (int)pt2.Y), new System.Drawing.Size((int)(textWidth + 2 * Padding), (int)(textHeight + 2 * Padding))), 4);
 
             using Brush fillBrush = ScottPlot.Drawing.GDI.Brush(this.FillColor);
             gfx.FillPath(fillBrush, path);

@@ -114,6 +114,26 @@ public class PlotTests : IDisposable
     }
 
     [Fact]
+    public void LoadThatFailsLeavesLaterLoadsWorking()
+    {
+        Open();
+        // A DB without the hour table: the period dates still read, the plot data do not.
+        var db = (string)typeof(Archive).GetMethod("DataBaseFileName", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+        using (var connection = new System.Data.SQLite.SQLiteConnection("Data Source=" + db))
+        {
+            connection.Open();
+            using (var drop = new System.Data.SQLite.SQLiteCommand("DROP TABLE hour", connection)) drop.ExecuteNonQuery();
+        }
+        var update = typeof(PlotForm).GetMethod("UpdatePlots", BindingFlags.Instance | BindingFlags.NonPublic);
+        update.Invoke(form, null);
+        Ui.Pump(() => Get<FormsPlot[]>("FormsPlots") == null);
+        Archive.GetSns();
+        update.Invoke(form, null);
+        WaitLoaded();
+        Assert.Equal(4, Get<FormsPlot[]>("FormsPlots").Length);
+    }
+
+    [Fact]
     public void DeleteRemovesShownPeriodsOfTheMeterAndReloads()
     {
         Open();

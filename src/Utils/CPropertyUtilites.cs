@@ -177,6 +177,7 @@ namespace CounterExplorer.Utils
                 }
 
             }
+            form.Dispose();
 
 
             

@@ -94,16 +94,17 @@ namespace CounterExplorer.reports
                 source.Seek(0, System.IO.SeekOrigin.Begin);
                 var cert = new Cert.Cert();
 
-                SaveFileDialog saveFileDialog = new SaveFileDialog();
-
-                saveFileDialog.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-                saveFileDialog.Filter = "Сводный отчет|*.pdf";
-
-                // On cancel nothing is written and no file is opened.
-                if (saveFileDialog.ShowDialog(this) == DialogResult.OK)
+                using (SaveFileDialog saveFileDialog = new SaveFileDialog())
                 {
-                    file = saveFileDialog.FileName;
-                    cert.process(source, file);
+                    saveFileDialog.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+                    saveFileDialog.Filter = "Сводный отчет|*.pdf";
+
+                    // On cancel nothing is written and no file is opened.
+                    if (saveFileDialog.ShowDialog(this) == DialogResult.OK)
+                    {
+                        file = saveFileDialog.FileName;
+                        cert.process(source, file);
+                    }
                 }
             }
             // The saved file is opened with its default application only if it exists after

@@ -77,7 +77,7 @@ namespace CounterExplorer.MainExplorer.Forms
             cbMediaType.Items.AddRange(Enum.GetNames(typeof(EMediaType)));
             cbMediaType.SelectedItem = _mediaBase.MediaType.ToString();
 
-            
+            gbOptions.Controls.Clear();
             switch (_mediaBase.MediaType)
             {
                 case EMediaType.Serial:
@@ -154,9 +154,8 @@ namespace CounterExplorer.MainExplorer.Forms
         }
 
         /// <summary>
-        /// Rebuilds the connection from the controls. Exceptions are caught here, and the button's
-        /// DialogResult still closes the dialog with OK, keeping whatever was assigned before the
-        /// failure.
+        /// Rebuilds the connection from the controls. If that fails, the error is shown and the
+        /// dialog stays open instead of closing with OK.
         /// </summary>
         private void btnOk_Click(object sender, EventArgs e)
         {
@@ -185,9 +184,10 @@ namespace CounterExplorer.MainExplorer.Forms
                         throw new ArgumentOutOfRangeException();
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                
+                DialogResult = DialogResult.None;
+                MessageBox.Show(this, ex.Message, "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
             

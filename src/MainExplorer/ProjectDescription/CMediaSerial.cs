@@ -58,9 +58,9 @@ EnumValuesDescription((int)BaudRates.BR_9600, "9600", 9600), EnumValuesDescripti
 			public Parity Parity = Parity.None;
 
 			/// <summary>
-			/// StopBits.None is offered here, but SerialPort rejects it when it is assigned.
+			/// StopBits.None is not offered here, since SerialPort rejects it when it is assigned.
 			/// </summary>
-			[Description("Стоповые биты"), EnumValuesDescription((int)StopBits.None, "0", StopBits.None), EnumValuesDescription((int)StopBits.One, "1", StopBits.One), EnumValuesDescription((int)StopBits.OnePointFive, "1,5", StopBits.OnePointFive), EnumValuesDescription((int)StopBits.Two, "2", StopBits.Two)]
+			[Description("Стоповые биты"), EnumValuesDescription((int)StopBits.One, "1", StopBits.One), EnumValuesDescription((int)StopBits.OnePointFive, "1,5", StopBits.OnePointFive), EnumValuesDescription((int)StopBits.Two, "2", StopBits.Two)]
 			public StopBits StopBits = StopBits.One;
 
 			public CMediaSerialOptions()
