@@ -528,10 +528,14 @@ namespace CounterExplorer
             {
                 reportForm.RenderData(lastReportData, lastReportConfig);
             }
-            catch (Exception ex)
+            catch (System.ComponentModel.Win32Exception ex)
             {
                 // The file is written before it is opened; opening may fail where no viewer is set.
                 taskState.OnSetStatus("Отчет сохранен, но не открыт: " + ex.Message);
+            }
+            catch (Exception ex)
+            {
+                taskState.OnSetStatus("Не удалось сохранить отчет: " + ex.Message);
             }
         }
 

@@ -381,7 +381,6 @@ namespace CounterExplorer
         private void UpdatePlots()
         {
             if (this.IsDisposed || IsUpdatedPlots) return;
-            Archive.GetDates(Parameters.LastPlotSn, "day");
             IsUpdatedPlots = true;
             // The period check boxes are detached while plots are rebuilt so that setting them
             // cannot reach cbHour_CheckedChanged with half-built state. They are reattached only
@@ -389,6 +388,7 @@ namespace CounterExplorer
             cbHour.CheckedChanged -= new EventHandler(cbHour_CheckedChanged);
             cbDay.CheckedChanged -= new EventHandler(cbHour_CheckedChanged);
             cbMonth.CheckedChanged -= new EventHandler(cbHour_CheckedChanged);
+            Archive.GetDates(Parameters.LastPlotSn, "day");
             Task
             .Factory
             .StartNew(() =>

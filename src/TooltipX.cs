@@ -92,8 +92,8 @@ namespace CounterExplorer
             if (ptOffset.X < 0 || ptOffset.Y < 0 || ptOffset.X > dims.DataWidth || ptOffset.Y > dims.DataHeight)
                 return;
 
-            // Tabs also start a new line. Empty pieces are kept, so blank lines still take up
-            // height.
+            // Tabs also start a new line. Empty pieces are kept; a blank line measures no height,
+            // so it adds only Padding.
             string[] strs = Label.Split(new string[] { "\n\r", "\r\n", "\r", "\n", "\t" }, StringSplitOptions.None);
             using Graphics gfx = GDI.Graphics(bmp, dims, lowQuality, true);
             using System.Drawing.Font tooltipFont = GDI.Font(this.Font);
@@ -148,10 +148,10 @@ namespace CounterExplorer
             foreach (string str in strs)
             {
                 SizeF size = gfx.MeasureString(str, tooltipFont);
-                // Each line is centred horizontally. Lines advance by the tallest line's height
-                // plus Padding.
+                // Each line is centred horizontally. Lines advance by their own height plus
+                // Padding, as textHeight was summed.
                 gfx.DrawString(str, tooltipFont, fntBrush, pt2.X + Padding + (textWidth - size.Width) / 2f, pt2.Y + Padding + htp);
-                htp += stringHeight + Padding;
+                htp += size.Height + Padding;
             }
         }
     }

@@ -132,9 +132,10 @@ namespace CounterExplorer.Utils
             // with "(COM" anywhere in the name, such as "... (COM3)".
             string query = "SELECT * FROM Win32_PnPEntity WHERE Name LIKE '%(COM%'";
             string[] com = new string[250];
-            var searcher = new ManagementObjectSearcher(query);
             List<CComDescription> comPorts = new List<CComDescription>();
-            foreach (ManagementObject item in searcher.Get())
+            using (var searcher = new ManagementObjectSearcher(query))
+            using (var found = searcher.Get())
+            foreach (ManagementObject item in found)
             {
                 comPorts.Add(
                     new CComDescription(item.ToString(),

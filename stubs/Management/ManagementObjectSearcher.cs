@@ -10,7 +10,7 @@ using System.Text.RegularExpressions;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         readonly string query;
 
@@ -42,11 +42,15 @@ namespace System.Management
             }
             return result;
         }
+
+        public void Dispose() { } // nothing native is held here
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         internal readonly List<ManagementObject> items = new List<ManagementObject>();
+
+        public void Dispose() { }
 
         public IEnumerator GetEnumerator()
         {
