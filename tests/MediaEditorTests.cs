@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using CounterExplorer;
+using CounterExplorer.InspectorParameters;
 using CounterExplorer.MainExplorer.Forms;
 using CounterExplorer.MainExplorer.ProjectDescription;
 using MeterStandIn;
@@ -30,14 +31,21 @@ public class MediaEditorTests
             form.Show();
             try
             {
-                Ui.Answer(f => f is FMediaEditor, editor =>
+                void Choose(string ip) => Ui.Answer(f => f is FMediaEditor, editor =>
                 {
                     ((ComboBox)editor.Controls.Find("cbMediaType", true).Single()).SelectedItem = "OverIP";
-                    editor.Controls.Find("tbPort", true).Single().Text = meter.Port.ToString();
+                    // Read back as the dialog reads it: the first box of that name in the group.
+                    var options = editor.Controls.Find("gbOptions", true).Single();
+                    options.Controls["tbIP"].Text = ip;
+                    options.Controls["tbPort"].Text = meter.Port.ToString();
                     ((Button)editor.Controls.Find("btnOk", true).Single()).PerformClick();
                 }, ((Button)form.Controls.Find("btnMedia", true).Single()).PerformClick);
+                Choose("127.0.0.1");
                 Ui.Pump(() => MainFormTests.StateText(form).Contains("Заводской номер: " + MainFormTests.MeterSn));
                 Assert.Equal("127.0.0.1:" + meter.Port, form.taskState.Parameters.Media.Name);
+                // A host name is no IP address: the link does not open, and says why.
+                Choose("meter");
+                Ui.Pump(() => TaskState.StatusList.Any(m => m.Contains("Неверный IP адрес: meter")));
             }
             finally { form.Close(); }
         }

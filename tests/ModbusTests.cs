@@ -8,7 +8,7 @@ using MeterStandIn;
 using Xunit;
 
 // CDataMedia's error paths over the Modbus RTU replacement (stubs/Modbus), as the program drives it:
-// a slave exception reply, a timeout and a cancel.
+// a slave exception reply, a timeout of a read and of a write, and a cancel.
 public class ModbusTests
 {
     readonly List<string> _events = new List<string>();
@@ -59,6 +59,16 @@ public class ModbusTests
                 Assert.True(Logged("Не удалось прочитать параметр 'Версия'"));
                 Assert.False(Logged("Операция ввода-вывода прервана"));
                 Assert.True(media.Opened);
+
+                // An unanswered write is reported as a read is, and ends its batch.
+                list = new CParametersList();
+                list.AddWriteHoldingRegister("", 121, 2, "Дата");
+                list.AddReadInputRegister("", 27, 1, "Версия после записи", repeatCount: 0);
+                done.Reset();
+                media.WriteItems(77, list.Items, new[] { new ushort[] { 2026, 3 << 8 | 1 }, null }, o => done.Set());
+                Wait(done);
+                Assert.True(Logged("Не удалось записать параметр 'Дата'"));
+                Assert.False(Logged("Версия после записи"));
             }
         }
     }

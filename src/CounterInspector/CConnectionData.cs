@@ -54,8 +54,18 @@ namespace CounterExplorer.CounterInspector
             CMediaOverIPOptions mediaOptions1 = (CMediaOverIPOptions) mediaOptions;
             // SocketTimeout becomes the baseline read timeout. The adaptive logic in CDataMedia
             // scales the live timeout against this value.
-            timeOutDef = Convert.ToInt32(mediaOptions1.SocketTimeout);
-            IP = new IPEndPoint(IPAddress.Parse(mediaOptions1.IP), mediaOptions1.PortN);
+            if (!int.TryParse(mediaOptions1.SocketTimeout, out timeOutDef))
+            {
+                LastError = "Неверный Socket Timeout: " + mediaOptions1.SocketTimeout;
+                return;
+            }
+            IPAddress address;
+            if (!IPAddress.TryParse(mediaOptions1.IP, out address))
+            {
+                LastError = "Неверный IP адрес: " + mediaOptions1.IP;
+                return;
+            }
+            IP = new IPEndPoint(address, mediaOptions1.PortN);
             try
             {
                 _tcpClient = new TcpClient();

@@ -205,10 +205,16 @@ namespace CounterExplorer.CounterInspector
             {
                 // After a timeout the read timeout grows by 1.5x, capped at three times
                 // TimeoutDef. Example with TimeoutDef 3000 and timeout 3000: 4500. The thread then
-                // sleeps for the uncapped value before the next parameter is processed.
+                // sleeps for the uncapped value, and the failed write ends the batch as a failed
+                // read does.
                 int newTo = (int)(_connectionData.Master.Transport.ReadTimeout * 1.5);
                 _connectionData.Master.Transport.ReadTimeout = newTo < _connectionData.TimeoutDef * 3 ? newTo : _connectionData.TimeoutDef * 3;
                 Thread.Sleep(newTo);
+                if (mp.BreakOnReadError)
+                {
+                    _needBreak = true;
+                    SetEvent("Не удалось записать параметр '" + mp.Description + "'", true, true, false, mp.HideMessage);
+                }
             }
             catch (Modbus.SlaveException e)
             {

@@ -105,6 +105,8 @@ namespace CounterExplorer.CounterInspector
             var ipEndPoint = new IPEndPoint(addresses[0], 123);
             //NTP uses UDP
             var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            // A lost reply ends the poll after 3 s instead of blocking the timer thread.
+            socket.ReceiveTimeout = 3000;
 
             socket.Connect(ipEndPoint);
 

@@ -47,13 +47,13 @@ namespace CounterExplorer.CounterInspector
                 case CounterInspector.ReportMode.HourReportByMonth:
                     _archiveMonth = current.Month - _month;
                     // A requested month later than the current one is taken to be last year. For
-                    // example, current March (3) and requested November (11) gives 3-11+12 = 4.
+                    // example, current January (1) and requested November (11) gives 1-11+12 = 2.
                     if (_archiveMonth < 0)
                     {
                         _archiveMonth += 12;
-                        // This branch is taken only when _month is above current.Month + 12, for
-                        // example the -1 that the period constructors set can never reach it.
-                        if (_archiveMonth >= 0)
+                        // As in the same-year branch, only months 0 to 2 back are in the archive;
+                        // one further back gives -1.
+                        if (_archiveMonth <= 2)
                             _date1 = new DateTime(current.Year - 1, this._month, 1);
                         else
                         {
@@ -84,14 +84,14 @@ namespace CounterExplorer.CounterInspector
                     _date2 = current;
                     // Covers from the first day of the month twelve months back up to now. For
                     // example, 15 May 2021 gives 1 May 2020.
-                    _date1 = _date2.AddMonths(-12).AddDays(1 - current.Day);
+                    _date1 = _date2.AddDays(1 - current.Day).AddMonths(-12);
                     _archiveMonth = 0;
                     break;
 
                 case CounterInspector.ReportMode.ReportAllDays:
                     _date2 = current;
                     // Covers the current month and the two before it, starting on the 1st.
-                    _date1 = _date2.AddMonths(-2).AddDays(1 - current.Day);
+                    _date1 = _date2.AddDays(1 - current.Day).AddMonths(-2);
                     _archiveMonth = 2;
                     break;
             }

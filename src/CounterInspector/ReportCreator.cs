@@ -368,7 +368,7 @@ namespace CounterExplorer.CounterInspector
                         // Consolidated covers from the first day of the month one year and one
                         // month back, up to the counter's current date. Example: counter date
                         // 15.03 gives 01.02 of the previous year.
-                        rc.Date1 = rc.Date2.AddYears(-1).AddMonths(-1).AddDays(-rc.CounterDateTime.Date.Day + 1);
+                        rc.Date1 = rc.Date2.AddDays(-rc.CounterDateTime.Date.Day + 1).AddYears(-1).AddMonths(-1);
                         // Index 6 places the period line among the device lines. Each entry is
                         // inserted at a fixed position, so the order of these inserts matters.
                         rd.MainDatas.Insert(6, new CMainData(dts, rc.ReportPeriodDescription));
@@ -713,11 +713,11 @@ namespace CounterExplorer.CounterInspector
                             byte i1 = d2;
                             byte i2 = (byte)(m12 > 12 ? m12 - 12 : m12);
                             // Every month except the final one is read to its last day. The length
-                            // is taken from the counter date minus month2 months.
+                            // is taken from the counter date minus monthDelta months.
                             if (month2 != i2)
                             {
                                 DateTime curda = rc.CounterDateTime;
-                                DateTime cd2 = curda.AddMonths(-month2);
+                                DateTime cd2 = curda.AddMonths(-monthDelta);
                                 i1 = (byte)DateTime.DaysInMonth(cd2.Year, cd2.Month);
                             }
                             for (int j = i0; j <= i1; j++)
@@ -741,7 +741,7 @@ namespace CounterExplorer.CounterInspector
                             for (int i = 1; i <= 31; i++)
                             {
                                 AddReadInputRegisterEx(parList, GetModbusAddresByDate(version, month, i), length,
-                                    "Суточный архив за " + i.ToString() + " число " + monthText[month] + " месяц");
+                                    "Суточный архив за " + i.ToString() + " число " + monthText[2 - month] + " месяц");
                             }
                         }
                     }
@@ -845,10 +845,10 @@ namespace CounterExplorer.CounterInspector
                     }
                     CArchiveDayRecord[] dcr = dcrl.ToArray();
                     Array.Sort(dcr, (x, y) => x.RecordDateTime.CompareTo(y.RecordDateTime));
-                    // i1 begins at 4 and is only replaced when a record on or after Date1 is
+                    // i1 begins at 0 and is only replaced when a record on or after Date1 is
                     // found, so when Date1 is unset or nothing matches, the loops below start at
-                    // index 4.
-                    int i0 = -1, i1 = 4;
+                    // the first record.
+                    int i0 = -1, i1 = 0;
                     DateTime datea = rc.Date1.Date;
                     if (datea != new DateTime())
                     {
@@ -865,7 +865,7 @@ namespace CounterExplorer.CounterInspector
                             }
                         }
                         // ищем индекс записи предыдущего дня
-                        if (i1 != -1 && i1 <= dcr.Length)
+                        if (i1 != -1 && i1 < dcr.Length)
                         {
                             var d1 = dcr[i1].RecordDateTime.Date.AddDays(-1);
                             for (int i = 0; i < i1; i++)
