@@ -99,15 +99,11 @@ namespace CounterExplorer
             using System.Drawing.Font tooltipFont = GDI.Font(this.Font);
             float textWidth = 0;
             float textHeight = 0;
-            float stringHeight = 0;
             foreach (string str in strs)
             {
                 SizeF size = gfx.MeasureString(str, tooltipFont);
                 if (size.Width > textWidth)
                     textWidth = size.Width;
-
-                if (size.Height > stringHeight)
-                    stringHeight = size.Height;
 
                 // Padding goes only between lines. Example: three 15 px lines with Padding 1 give
                 // textHeight 47.

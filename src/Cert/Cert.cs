@@ -83,37 +83,40 @@ namespace Cert
                 if (!isOpen) { isp.CopyTo(fileStream); return; }
                 using (var reader = new PdfReader(isp))
                 {
-                    using (var stamper = PdfStamper.CreateSignature(reader, fileStream, '\0'))
+                    // A failure while signing reaches the caller.
                     {
-                        var meta = new MetaData();
-                        var info = meta.getMetaData();
-                        var info2 = new System.Collections.Generic.Dictionary<string, string>();
-                        foreach (System.Collections.DictionaryEntry entry in info)
-                            info2.Add((string)entry.Key, (string)entry.Value);
-                        stamper.MoreInfo = info2;
-                        stamper.XmpMetadata = MetaData.getStreamedMetaData();
-                        var fontLocation = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Fonts), "ARIAL.TTF");
-                        var baseFont = BaseFont.CreateFont(fontLocation, BaseFont.IDENTITY_H, false);
-                        var appearance = stamper.SignatureAppearance;
-                        appearance.Layer2Font = new Font(baseFont, 8, Font.NORMAL, new BaseColor(System.Drawing.Color.DarkBlue));
-                        var text = new System.Text.StringBuilder();
-
-                        text.Append("Подписано цифровой подписью:\n");
-
-                        string name = null;
-                        var x500name = CertificateInfo.GetSubjectFields(ce1[0].Certificate);
-                        if (x500name != null)
+                        using (var stamper = PdfStamper.CreateSignature(reader, fileStream, '\0'))
                         {
-                            name = x500name.GetField("CN");
-                            if (name == null) name = x500name.GetField("E");
-                        }
-                        if (name == null) name = "";
-                        text.Append(name).Append("\nДата: ").Append(appearance.SignDate.ToString("dd.MM.yyyy HH:mm:ss"));
-                        appearance.Layer2Text = text.ToString();
+                            var meta = new MetaData();
+                            var info = meta.getMetaData();
+                            var info2 = new System.Collections.Generic.Dictionary<string, string>();
+                            foreach (System.Collections.DictionaryEntry entry in info)
+                                info2.Add((string)entry.Key, (string)entry.Value);
+                            stamper.MoreInfo = info2;
+                            stamper.XmpMetadata = MetaData.getStreamedMetaData();
+                            var fontLocation = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Fonts), "ARIAL.TTF");
+                            var baseFont = BaseFont.CreateFont(fontLocation, BaseFont.IDENTITY_H, false);
+                            var appearance = stamper.SignatureAppearance;
+                            appearance.Layer2Font = new Font(baseFont, 8, Font.NORMAL, new BaseColor(System.Drawing.Color.DarkBlue));
+                            var text = new System.Text.StringBuilder();
 
-                        appearance.SetVisibleSignature(new Rectangle(436, (792 - 14), 580, (792 + 28)), 1, "sig");
-                        IExternalSignature pks = new PrivateKeySignature(Akp, "SHA-256");
-                        MakeSignature.SignDetached(appearance, pks, chain, null, null, null, 0, CryptoStandard.CADES);
+                            text.Append("Подписано цифровой подписью:\n");
+
+                            string name = null;
+                            var x500name = CertificateInfo.GetSubjectFields(ce1[0].Certificate);
+                            if (x500name != null)
+                            {
+                                name = x500name.GetField("CN");
+                                if (name == null) name = x500name.GetField("E");
+                            }
+                            if (name == null) name = "";
+                            text.Append(name).Append("\nДата: ").Append(appearance.SignDate.ToString("dd.MM.yyyy HH:mm:ss"));
+                            appearance.Layer2Text = text.ToString();
+
+                            appearance.SetVisibleSignature(new Rectangle(436, (792 - 14), 580, (792 + 28)), 1, "sig");
+                            IExternalSignature pks = new PrivateKeySignature(Akp, "SHA-256");
+                            MakeSignature.SignDetached(appearance, pks, chain, null, null, null, 0, CryptoStandard.CADES);
+                        }
                     }
                 }
 

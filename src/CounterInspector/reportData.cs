@@ -130,14 +130,12 @@ namespace CounterExplorer.CounterInspector
         {
             try
             {
-                using (System.IO.StreamReader reader = new System.IO.StreamReader(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\CounterInspector\reportData.xml"))
-                {
-                    System.Xml.Serialization.XmlSerializer s = new System.Xml.Serialization.XmlSerializer(typeof(CReportData));
+                using System.IO.StreamReader reader = new System.IO.StreamReader(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\CounterInspector\reportData.xml");
+                System.Xml.Serialization.XmlSerializer s = new System.Xml.Serialization.XmlSerializer(typeof(CReportData));
 
-                    CReportData result = (CReportData)s.Deserialize(reader);
-                    reader.Close();
-                    return result;
-                }
+                CReportData result = (CReportData)s.Deserialize(reader);
+                reader.Close();
+                return result;
             }
             catch {
                 return new CReportData(ReportMode.ReportByMonth);
@@ -149,13 +147,11 @@ namespace CounterExplorer.CounterInspector
             try {
                 // Each save goes to a new file named from PCDate, while Load reads only
                 // reportData.xml. Write errors are swallowed.
-                using (System.IO.StreamWriter writer = new System.IO.StreamWriter(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\CounterInspector\reportData_" + PCDate.ToString("yyMMddHHmmss") + ".xml"))
-                {
-                    System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(CReportData));
-                    serializer.Serialize(writer, this);
-                    writer.Flush();
-                    writer.Close();
-                }
+                using System.IO.StreamWriter writer = new System.IO.StreamWriter(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\CounterInspector\reportData_" + PCDate.ToString("yyMMddHHmmss") + ".xml");
+                System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(CReportData));
+                serializer.Serialize(writer, this);
+                writer.Flush();
+                writer.Close();
             }
             catch (Exception) {                
             }

@@ -80,11 +80,10 @@ namespace CounterExplorer.InspectorParameters
                 CInspectorParameters parameters;
                 if (File.Exists(dirPath))
                 {
-                    using (StreamReader sr = new StreamReader(dirPath))
-                    {
-                        System.Xml.Serialization.XmlSerializer xs = new System.Xml.Serialization.XmlSerializer(typeof(CInspectorParameters));
-                        parameters = (CInspectorParameters)xs.Deserialize(sr);
-                    }
+                    using StreamReader sr = new StreamReader(dirPath);
+                    System.Xml.Serialization.XmlSerializer xs = new System.Xml.Serialization.XmlSerializer(typeof(CInspectorParameters));
+                    parameters = (CInspectorParameters)xs.Deserialize(sr);
+                    sr.Close();
                 }
                 else
                     parameters = Default();
@@ -122,12 +121,11 @@ namespace CounterExplorer.InspectorParameters
             try
             {
                 Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\CounterInspector");
-                using (StreamWriter sw = new StreamWriter(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\CounterInspector\\inspectorProperties.xml"))
-                {
-                    System.Xml.Serialization.XmlSerializer xs = new System.Xml.Serialization.XmlSerializer(typeof(CInspectorParameters));
-                    xs.Serialize(sw, this);
-                    sw.Flush();
-                }
+                using StreamWriter sw = new StreamWriter(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\CounterInspector\\inspectorProperties.xml");
+                System.Xml.Serialization.XmlSerializer xs = new System.Xml.Serialization.XmlSerializer(typeof(CInspectorParameters));
+                xs.Serialize(sw, this);
+                sw.Flush();
+                sw.Close();
             }
             catch (Exception)
             {

@@ -94,17 +94,16 @@ namespace CounterExplorer.reports
                 source.Seek(0, System.IO.SeekOrigin.Begin);
                 var cert = new Cert.Cert();
 
-                using (SaveFileDialog saveFileDialog = new SaveFileDialog())
-                {
-                    saveFileDialog.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-                    saveFileDialog.Filter = "Сводный отчет|*.pdf";
+                using SaveFileDialog saveFileDialog = new SaveFileDialog();
 
-                    // On cancel nothing is written and no file is opened.
-                    if (saveFileDialog.ShowDialog(this) == DialogResult.OK)
-                    {
-                        file = saveFileDialog.FileName;
-                        cert.process(source, file);
-                    }
+                saveFileDialog.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+                saveFileDialog.Filter = "Сводный отчет|*.pdf";
+
+                // On cancel nothing is written and no file is opened.
+                if (saveFileDialog.ShowDialog(this) == DialogResult.OK)
+                {
+                    file = saveFileDialog.FileName;
+                    cert.process(source, file);
                 }
             }
             // The saved file is opened with its default application only if it exists after
