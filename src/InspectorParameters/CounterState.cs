@@ -462,19 +462,19 @@ namespace CounterExplorer.InspectorParameters
 
           _DataMedia.ReadItems(ModbusAddress, protectionParameters.Items, pswResObj =>
             {
-              bool onCheckProtectionError = false;
+              bool unlockFailed = false;
               ushort[] msData; CModbusParameter msParameter;
 
-              if (!_DataMedia.GetModbusData(0, 2, out msData, out msParameter))  onCheckProtectionError = true;
+              if (!_DataMedia.GetModbusData(0, 2, out msData, out msParameter))  unlockFailed = true;
 
-              if (!onCheckProtectionError && msData[0] == 0xD822)
+              if (!unlockFailed && msData[0] == 0xD822)
               {
                 IsWriteProtected = false;
                 onSetPassword(objects);
               }
-              else onCheckProtectionError = true;
+              else unlockFailed = true;
 
-              if (onCheckProtectionError) OnEnd(false);
+              if (unlockFailed) OnEnd(false);
             }
           );
         }
@@ -716,10 +716,10 @@ namespace CounterExplorer.InspectorParameters
       _DataMedia.ReadItems(ModbusAddress, parameters.Items, new CDataMedia.OnComplateDelegate(onReadAcs5002Sn));
     }
 
-    public void ReadVersion(CDataMedia dataMedia, EventOnEnd onReadCurrentState)
+    public void ReadVersion(CDataMedia dataMedia, EventOnEnd onEnd)
     {
       _DataMedia = dataMedia;
-      _OnEnd = onReadCurrentState;
+      _OnEnd = onEnd;
 
       CParametersList parameters = new CParametersList();
       parameters.AddReadInputRegister("Version", 27, 1, "Версия ПО", 1, true, true, true, 0);
@@ -805,10 +805,10 @@ namespace CounterExplorer.InspectorParameters
 
       if (flags == null) return;
 
-      int bcTrend = (flags.Value >> 5) & 0x07;
+      int sensorSet = (flags.Value >> 5) & 0x07;
       if (((flags & 0x01) != 0x00)) stateItems["Comparator"].SetReadValue("Да");
       stateItems["Processor"].SetReadValue("MSP430F532" + (((flags & 0x02) != 0x00) ? "9" : "5"));
-      switch (bcTrend)
+      switch (sensorSet)
       {
         case 0: stateItems["TemperatureSensor"].SetReadValue("LM94021"); break;
         case 1: stateItems["TemperatureSensor"].SetReadValue("LMT70"); break;
@@ -863,7 +863,7 @@ namespace CounterExplorer.InspectorParameters
 
       // The sensor type decides which gas parameters can be edited: pressure and Z without a
       // pressure sensor, Pc/Xa/Xy with one.
-      IsPressureSensor = (bcTrend == 2);
+      IsPressureSensor = (sensorSet == 2);
       if (IsPressureSensor)
       {
         Params["Pressure"].NotAvailable = true;
@@ -930,9 +930,9 @@ namespace CounterExplorer.InspectorParameters
       {
         CurrentStateItems["PO_Version"] .SetReadValue(data[0]);
         CurrentStateItems["PO_Crc"]     .SetReadValue((data[1]).ToString("X4"));
-        byte[] ta = new byte[12];
-        Buffer.BlockCopy(data, 4, ta, 0, 12);
-        CurrentStateItems["PO_ModbusId"].SetReadValue(Encoding.UTF8.GetString(ta));
+        byte[] idBytes = new byte[12];
+        Buffer.BlockCopy(data, 4, idBytes, 0, 12);
+        CurrentStateItems["PO_ModbusId"].SetReadValue(Encoding.UTF8.GetString(idBytes));
       }
       else
       {
@@ -1140,12 +1140,12 @@ namespace CounterExplorer.InspectorParameters
 
           // The length of the second block grows with the firmware version: it ends at 37, 39 or
           // 42. For example 113 reads 37..42, which is 6 registers.
-          ushort line = 36;
-          if (SoftVersion >= 113) line = 42;
-          else if (SoftVersion >= 109) line = 39;
-          else if (SoftVersion >= 92) line = 37;
+          ushort lastRegister = 36;
+          if (SoftVersion >= 113) lastRegister = 42;
+          else if (SoftVersion >= 109) lastRegister = 39;
+          else if (SoftVersion >= 92) lastRegister = 37;
 
-          if (line >= 37) parameters.AddReadInputRegister("Group3", 37, (ushort)(line - 37 + 1), "Group3");
+          if (lastRegister >= 37) parameters.AddReadInputRegister("Group3", 37, (ushort)(lastRegister - 37 + 1), "Group3");
           _DataMedia.ReadItems(ModbusAddress, parameters.Items, new CDataMedia.OnComplateDelegate(onReadPressure));
         }
       }
@@ -1186,11 +1186,11 @@ namespace CounterExplorer.InspectorParameters
             // The flow scale follows the size name, as for the work flow: "G60" parses to 60, above
             // 40, so it is read in thousandths, while G40 and below use millionths.
             double multiplier = 1000000.0;
-            String standartFlow = CurrentStateItems["SizeType"].ReadValueIsValid ? CurrentStateItems["SizeType"].ReadValue : "";
-            if (standartFlow.Length > 1)
+            String sizeType = CurrentStateItems["SizeType"].ReadValueIsValid ? CurrentStateItems["SizeType"].ReadValue : "";
+            if (sizeType.Length > 1)
             {
               double dn = 0.0;
-              double.TryParse(standartFlow.Substring(1), out dn);
+              double.TryParse(sizeType.Substring(1), out dn);
               if (dn > 40) multiplier = 1000.0;
             }
             
