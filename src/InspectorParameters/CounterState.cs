@@ -399,7 +399,7 @@ namespace CounterExplorer.InspectorParameters
             {
               if (data.Count() == 1)
               {
-                Params["UserFlags"].SetReadValue((UInt16)data[0]);
+                Params["UserFlags"].SetReadValue(data[0]);
                 Params["UserFlags"].ReadValueIsValid = true;
               }
             }
@@ -420,7 +420,7 @@ namespace CounterExplorer.InspectorParameters
                 // Values of ±99.9 °C or more are treated as "not set" and stay invalid.
                 if ((short)data[0] > -999 && (short)data[0] < 999)
                 {
-                  Params["TemperatureDef"].SetReadValue((double)((short)data[0] / 10.0));
+                  Params["TemperatureDef"].SetReadValue((short)data[0] / 10.0);
                   Params["TemperatureDef"].ReadValueIsValid = true;
                 }
               }
@@ -601,14 +601,14 @@ namespace CounterExplorer.InspectorParameters
           {
             ushort pcValue = (ushort)Math.Round(Params["Pc"].GetWriteValue<double>() * 1000);
             dataList.Add(new[] { pcValue });
-            parameters.AddWriteHoldingRegister("Pc", (ushort)124, 1, "Плотность газа");
+            parameters.AddWriteHoldingRegister("Pc", 124, 1, "Плотность газа");
           }
 
           if (Params["Xy"].GetWriteEnable())
           {
             ushort xyValue = (ushort)Math.Round(Params["Xy"].GetWriteValue<double>() * 1000);
             dataList.Add(new[] { xyValue });
-            parameters.AddWriteHoldingRegister("Xy", (ushort)126, 1,"Молярная доля CO2");
+            parameters.AddWriteHoldingRegister("Xy", 126, 1,"Молярная доля CO2");
           }
         }
       }
@@ -644,7 +644,7 @@ namespace CounterExplorer.InspectorParameters
         {
           if (Params["ModbusAddress"].GetWriteEnable())
           {
-            userFlags = (ProtectModbusAdress ? (int)0x00 : (int)0x02) | (userFlags & (~0x02));
+            userFlags = (ProtectModbusAdress ? 0x00 : 0x02) | (userFlags & (~0x02));
           }
 
           if (Params["ModbusAddress"].GetWriteEnable())
@@ -672,7 +672,7 @@ namespace CounterExplorer.InspectorParameters
       }
 
       // Writing zero to the password registers re-locks the meter at the end of the batch.
-      dataList.Add(new ushort[2] { (ushort)0x0, (ushort)0x0 });
+      dataList.Add(new ushort[2] { 0x0, 0x0 });
       parameters.AddWriteHoldingRegister("", 11, 2, "Пароль");
       IsWriteProtected = true;
 
@@ -1214,7 +1214,7 @@ namespace CounterExplorer.InspectorParameters
 
           if (IsPressureSensor)
           {
-            Int32 pressure = (int)(data[0] | (data[1] << 16));
+            Int32 pressure = data[0] | (data[1] << 16);
             CurrentStateItems["Pressure"].ReadValue = pressure.ToString() + " Па";
             CurrentStateItems["Pressure"].NotAvailable = false;
           }
@@ -1233,7 +1233,7 @@ namespace CounterExplorer.InspectorParameters
       _DataMedia = dataMedia;
       _OnEnd = onEnd;
 
-      var requestAdrPswParam = new CModbusParameter("", new CModbusAddress(100), false, 4, "Код запроса", 1, true, default(ModbusDataType), true, true, 3);
+      var requestAdrPswParam = new CModbusParameter("", new CModbusAddress(100), false, 4, "Код запроса", 1, true, ModbusDataType.HoldingRegister, true, true, 3);
       _DataMedia.ReadItems(ModbusAddress, new List<CModbusParameter> { requestAdrPswParam }
         , (obj) =>
         {
@@ -1257,7 +1257,7 @@ namespace CounterExplorer.InspectorParameters
       _DataMedia = dataMedia;
       _OnEnd = onEnd;
 
-      var resetPswParam = new CModbusParameter("psw", new CModbusAddress(100), true, 4, "Код сброса пароля", 1, true, default(ModbusDataType), false, true, 3);
+      var resetPswParam = new CModbusParameter("psw", new CModbusAddress(100), true, 4, "Код сброса пароля", 1, true, ModbusDataType.HoldingRegister, false, true, 3);
 
       long longPassword = 0;
       if (long.TryParse(restorePassword, NumberStyles.HexNumber, new CultureInfo("en-US"), out longPassword))
