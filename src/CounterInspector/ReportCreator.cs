@@ -219,10 +219,10 @@ namespace CounterExplorer.CounterInspector
                             else
                                 if (mp.Address.Value == 26)
                                 {
-                                    string[] harray = new string[] { "G1,6", "G2,5", "G4", "G6", "G10", "G16", "G25", "G40", "G60", "G100" };
-                                    // The model index is looked up in harray; an index past the
+                                    string[] sizeNames = new string[] { "G1,6", "G2,5", "G4", "G6", "G10", "G16", "G25", "G40", "G60", "G100" };
+                                    // The model index is looked up in sizeNames; an index past the
                                     // end is shown as "Gxx".
-                                    val = String.Format("счетчик газа Принц-{0}", vals[0] < harray.Length ? harray[vals[0]] : "Gxx");
+                                    val = String.Format("счетчик газа Принц-{0}", vals[0] < sizeNames.Length ? sizeNames[vals[0]] : "Gxx");
                                 }
                                 else
                                 {
@@ -1104,10 +1104,10 @@ namespace CounterExplorer.CounterInspector
             }
             Array.Resize(ref arraySend, list.Items.Count);
 
-            _dataMedia.ReadWriteItems(_parameters.ModbusAddress, list.Items, arraySend, onGetGetHourArhivesData, objects);
+            _dataMedia.ReadWriteItems(_parameters.ModbusAddress, list.Items, arraySend, onGetHourArhivesData, objects);
         }
 
-        private void onGetGetHourArhivesData(object[] objects)
+        private void onGetHourArhivesData(object[] objects)
         {
             if (needBreakReport)
             {
@@ -1187,7 +1187,7 @@ namespace CounterExplorer.CounterInspector
 
         static string GetActionDesc(ushort actionId)
         {
-            string[] harray = new string[] { "Батарея подключена",
+            string[] eventNames = new string[] { "Батарея подключена",
                                           "Используется подстановочный расход",
                                           "Используется измеренный расход",
                                           "Используется подстановочная температура",
@@ -1226,7 +1226,7 @@ namespace CounterExplorer.CounterInspector
                                           "Включение контроля Qmin"
             };
             // Codes past the end of the table are shown with their number instead of text.
-            return actionId < harray.Length ? harray[actionId] : "Неизвестный код события " + actionId.ToString();
+            return actionId < eventNames.Length ? eventNames[actionId] : "Неизвестный код события " + actionId.ToString();
         }
 
         static DateTime tryActionsDateTime(ushort[] regs, TimeMode timeMode, int timeZone)
