@@ -502,7 +502,7 @@ namespace CounterExplorer.CounterInspector
             // and the pair is put back together by index in onGetMonthArchives.
             for (int i = 13; i >= 1; i--)
             {
-                ushort addr = (ushort)(MaxEventCount + (15 * (i - 1)));
+                ushort addr = (ushort)(100 + (15 * (i - 1)));
                 parList.AddReadInputRegister("", addr, 5, "Месячный архив за " + ((-i).ToString()) + " месяц", 1, false, true, false);
                 parList.AddReadInputRegister("", (ushort)(addr + 5), 10, "Месячный архив за " + ((-i).ToString()) + " месяц", 1, false, true);
             }
@@ -523,7 +523,7 @@ namespace CounterExplorer.CounterInspector
                 List<CArchiveMonthRecord> mcs = new List<CArchiveMonthRecord>();
                 List<CEventData> acts = new List<CEventData>();
                 ReportConfig rc = (ReportConfig)objects[1];
-                String pds = ((ReportConfig)objects[1]).ReportPeriodDescription;
+                String pds = rc.ReportPeriodDescription;
                 if (regs.Length > 1)
                 {
                     List<CArchiveMonthRecord> mcrl = new List<CArchiveMonthRecord>();
@@ -716,8 +716,7 @@ namespace CounterExplorer.CounterInspector
                             // is taken from the counter date minus monthDelta months.
                             if (month2 != i2)
                             {
-                                DateTime curda = rc.CounterDateTime;
-                                DateTime cd2 = curda.AddMonths(-monthDelta);
+                                DateTime cd2 = rc.CounterDateTime.AddMonths(-monthDelta);
                                 i1 = (byte)DateTime.DaysInMonth(cd2.Year, cd2.Month);
                             }
                             for (int j = i0; j <= i1; j++)
@@ -1010,9 +1009,9 @@ namespace CounterExplorer.CounterInspector
         /// <returns>Modbus-address</returns>
         static ushort GetModbusAddresByMonth(int archiveMonth)
         {
-            // Month records are 15 registers apart, starting at MaxEventCount. Example:
+            // Month records are 15 registers apart, starting at 100. Example:
             // archiveMonth 2 gives 115.
-            return (ushort)(MaxEventCount + (15 * (archiveMonth - 1)));
+            return (ushort)(100 + (15 * (archiveMonth - 1)));
         }
 
         /// <summary>
@@ -1024,8 +1023,7 @@ namespace CounterExplorer.CounterInspector
         void addRegistersByDay(DateTime dt, ref ushort[][] sendData,
             CParametersList list, int firstHour, int lastHour)
         {
-            var d1 = new ushort[] { (ushort)dt.Year, (ushort)((dt.Month << 8) | dt.Day) };
-            sendData[list.Items.Count] = d1;
+            sendData[list.Items.Count] = new ushort[] { (ushort)dt.Year, (ushort)((dt.Month << 8) | dt.Day) };
             list.AddWriteHoldingRegister("", 121, 2,
                 String.Format("Часовой архив за {0:D2}.{1:D2}.{2:D4}", dt.Day, dt.Month, dt.Year), 1, false, true);
             for (int i = firstHour; i <= lastHour; i++)
