@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using ScottPlot;
 using ScottPlot.Plottable;
-using ScottPlot.Statistics.Interpolation;
 
 namespace CounterExplorer
 {
@@ -40,7 +39,7 @@ namespace CounterExplorer
         readonly Dictionary<FormsPlot, Dictionary<string, List<ScatterPlot>>> ScatterPlots = new Dictionary<FormsPlot, Dictionary<string, List<ScatterPlot>>>();
         readonly Dictionary<FormsPlot, MarkerPlot> HighlightedPoints = new Dictionary<FormsPlot, MarkerPlot>();
         readonly Dictionary<FormsPlot, int> LastHighlightedIndexs = new Dictionary<FormsPlot, int>();
-        readonly Dictionary<FormsPlot, THashPointGenericTuple<double, double>?> LastHighlightedPoints = new Dictionary<FormsPlot, THashPointGenericTuple<double, double>?>();
+        readonly Dictionary<FormsPlot, (double x, double y)?> LastHighlightedPoints = new Dictionary<FormsPlot, (double x, double y)?>();
         readonly Dictionary<FormsPlot, TooltipX> Tolltips = new Dictionary<FormsPlot, TooltipX>();
         readonly SortedSet<string> VisibleGroups = null;
         readonly SortedSet<string> VisiblePeriods = null;
@@ -278,7 +277,7 @@ namespace CounterExplorer
                 // определяем позицию в координатах графика
                 (double mouseCoordX, double mouseCoordY) = fp.GetMouseCoordinates();
                 // находим ближайшие точки на линиях
-                var points = new Dictionary<ScatterPlot, THashPointGenericTuple<double, double>>();
+                var points = new Dictionary<ScatterPlot, (double x, double y)>();
                 var scP = ScatterPlots[fp];
                 foreach (var spx in scP.Values)
                 {
@@ -292,7 +291,7 @@ namespace CounterExplorer
                 {
                     // находим ближайшую
                     double min_dist = 1e32;
-                    THashPointGenericTuple<double, double>? nearestPoint = null;
+                    (double x, double y)? nearestPoint = null;
                     ScatterPlot hit_plot = null;
                     foreach (var p in points)
                     {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Linq;
-using ScottPlot.Statistics.Interpolation;
 
 namespace ScottPlot
 {
@@ -106,16 +105,6 @@ namespace ScottPlot.Drawing
     }
 }
 
-namespace ScottPlot.Statistics.Interpolation
-{
-    public struct THashPointGenericTuple<T1, T2>
-    {
-        public T1 x;
-        public T2 y;
-        public THashPointGenericTuple(T1 x, T2 y) { this.x = x; this.y = y; }
-    }
-}
-
 namespace ScottPlot.Plottable
 {
     using ScottPlot.Drawing;
@@ -157,13 +146,13 @@ namespace ScottPlot.Plottable
             ? new AxisLimits(double.NaN, double.NaN, double.NaN, double.NaN)
             : new AxisLimits(Xs.Min(), Xs.Max(), Ys.Min(), Ys.Max());
 
-        public THashPointGenericTuple<double, double> GetPointNearestX(double x)
+        public (double x, double y) GetPointNearestX(double x)
         {
             int best = 0;
             for (int i = 1; i < Xs.Length; i++)
                 if (Math.Abs(Xs[i] - x) < Math.Abs(Xs[best] - x))
                     best = i;
-            return new THashPointGenericTuple<double, double>(Xs[best], Ys[best]);
+            return (Xs[best], Ys[best]);
         }
 
         public void Render(PlotDimensions dims, Bitmap bmp, bool lowQuality = false)
