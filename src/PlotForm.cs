@@ -694,7 +694,7 @@ namespace CounterExplorer
         /// Visibility is taken from the saved comma-joined string, so a key is matched as a
         /// substring of that string.
         /// </summary>
-        void UpdateMinMaxX()
+        void ApplyVisiblePeriods()
         {
             foreach (var fp in ScatterPlots)
             {
