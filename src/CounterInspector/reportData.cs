@@ -46,8 +46,8 @@ namespace CounterExplorer.CounterInspector
             if (archive != null && archive.Count > 0)
             {
                 CArchiveSumm record = new CArchiveSumm();
-                int count1 = 0;
-                int count2 = 0;
+                int pCount = 0;
+                int tCount = 0;
 
                 for (int i = 0; i < archive.Count; i++)
                 {
@@ -56,27 +56,27 @@ namespace CounterExplorer.CounterInspector
                     {
                         // PiS is an int, so the average pressure is truncated by integer division.
                         record.PiS += Pi;
-                        count1 += 1;
+                        pCount += 1;
                     }
 
                     double Tf;
                     if (archive[i].GetTAsFloat(out Tf))
                     {
                         record.TfS += Tf;
-                        count2 += 1;
+                        tCount += 1;
                     }
 
-                    double vPriv;
-                    if (archive[i].GetVprivDAsFloat(out vPriv))
-                        record.VprivDfS += vPriv;
-                    if (archive[i].GetVrabDAsFloat(out vPriv))
-                        record.VrabDfS += vPriv;                    
+                    double volume;
+                    if (archive[i].GetVprivDAsFloat(out volume))
+                        record.VprivDfS += volume;
+                    if (archive[i].GetVrabDAsFloat(out volume))
+                        record.VrabDfS += volume;                    
                 }
 
-                if (count1 > 0)
-                    record.PiS /= count1;
-                if (count2 > 0)
-                    record.TfS /= count2;
+                if (pCount > 0)
+                    record.PiS /= pCount;
+                if (tCount > 0)
+                    record.TfS /= tCount;
                 
                 // Only the first record carries the totals, so views can find them from that
                 // record.
@@ -344,8 +344,7 @@ namespace CounterExplorer.CounterInspector
         /// </summary>
         private static double GetValve(ushort[] data, uint startIdx = 0 /* Индекс первого регистра числа */)
         {
-            double value = (double)(data[(int)startIdx + 2] * 65536 + data[(int)startIdx + 1]) + 0.0001 * (double)data[(int)startIdx];
-            return value;
+            return (double)(data[(int)startIdx + 2] * 65536 + data[(int)startIdx + 1]) + 0.0001 * (double)data[(int)startIdx];
         }
 
         public static Byte MinRegCount()
@@ -423,7 +422,7 @@ namespace CounterExplorer.CounterInspector
             
                 if (regs1.Length > 15)
                 {
-                    EventsFlags = (int)(regs1[14] | (regs1[15] << 16));
+                    EventsFlags = regs1[14] | (regs1[15] << 16);
                 }
             }
         }
@@ -567,15 +566,15 @@ namespace CounterExplorer.CounterInspector
             }
         }
 
-        public CArchiveMonthRecord(ushort[] regs1, ushort[] regs2)
+        public CArchiveMonthRecord(ushort[] dateRegs, ushort[] valueRegs)
         {
-            if (regs1 != null)
+            if (dateRegs != null)
             {
                 // The date block must be exactly 5 registers (year, month, day, hour, minute) and
                 // the value block exactly 10. Any other length leaves the fields at "Н/Д".
-                if (regs1.Length == 5)
+                if (dateRegs.Length == 5)
                 {
-                    DateTime date = tryDateTime(regs1[0], regs1[1], regs1[2], regs1[3], regs1[4]);
+                    DateTime date = tryDateTime(dateRegs[0], dateRegs[1], dateRegs[2], dateRegs[3], dateRegs[4]);
                     if (date != new DateTime())
                     {
                         _DateAsDateTime = date;
@@ -583,14 +582,13 @@ namespace CounterExplorer.CounterInspector
                     }
                 }
 
-                if (regs2.Length == 10)
+                if (valueRegs.Length == 10)
                 {
-                    double vpriv = GetValve(regs2);
-                    _Vpriv = vpriv.ToString("F9");
+                    _Vpriv = GetValve(valueRegs).ToString("F9");
 
-                    _TimeGood = GetTimeSec(regs2, 4);
-                    _TimeBad = GetTimeSec(regs2, 6);
-                    _TimeVer = GetTimeSec(regs2, 8);
+                    _TimeGood = GetTimeSec(valueRegs, 4);
+                    _TimeBad = GetTimeSec(valueRegs, 6);
+                    _TimeVer = GetTimeSec(valueRegs, 8);
                 }
             }
         }
