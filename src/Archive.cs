@@ -263,7 +263,7 @@ namespace CounterExplorer
                 double[] dt = rd.Select(item => item.T).ToArray();
                 double[] dk = rd.Select(item => item.K).ToArray();
                 double[] dp = rd.Select(item => (double)item.P).ToArray();
-                double[] dmaxflow = rd.Select(item => (double)item.MaxFlow).ToArray();
+                double[] dmaxflow = rd.Select(item => item.MaxFlow).ToArray();
                 DayArrayItem[] rh = sqlite.ReadData<DayArrayItem>("hour", "*", SnCondition(sn));
                 double[] hdate = rh.Select(item => item.Date.ToOADate()).ToArray();
                 double[] hvpriv = rh.Select(item => item.Vpriv).ToArray();
@@ -271,7 +271,7 @@ namespace CounterExplorer
                 double[] ht = rh.Select(item => item.T).ToArray();
                 double[] hk = rh.Select(item => item.K).ToArray();
                 double[] hp = rh.Select(item => (double)item.P).ToArray();
-                double[] hmaxflow = rh.Select(item => (double)item.MaxFlow).ToArray();
+                double[] hmaxflow = rh.Select(item => item.MaxFlow).ToArray();
                 return new PlotData[]
                 {
                     new PlotData
