@@ -137,8 +137,7 @@ namespace CounterExplorer
                 }
                 items.Add((T)item);
             }
-            var r = items.ToArray();
-            return r;
+            return items.ToArray();
         }
 
         /// <summary>
@@ -187,13 +186,13 @@ namespace CounterExplorer
                 keys[p] = data[0][p].Key;
 
             string qh = "INSERT OR REPLACE INTO " + TableName + "(" + (string.Join(",", keys)) + ")  VALUES";
-            using SQLiteCommand tr = sqlite_conn.CreateCommand();
+            using SQLiteCommand sql_cmd = sqlite_conn.CreateCommand();
 
             // Writes up to 100 rows per statement. Parameters are named @<column><slot in batch>,
             // e.g. @Value0 to @Value99, and are cleared before each batch.
             for (int r = 0; r < data.Count;)
             {
-                tr.Parameters.Clear();
+                sql_cmd.Parameters.Clear();
                 var sb = new System.Text.StringBuilder(qh, 30000);
                 for (int p = 0; p < 100; p++)
                 {
@@ -210,14 +209,14 @@ namespace CounterExplorer
                         sb.Append(f);
                         if (i < keys.Length - 1)
                             sb.Append(",");
-                        tr.Parameters.AddWithValue(f, row[i].Value);
+                        sql_cmd.Parameters.AddWithValue(f, row[i].Value);
                     }
                     sb.Append("),");
                 }
                 string str = sb.ToString();
                 // Drops the trailing comma after the last row.
-                tr.CommandText = str.Remove(str.Length - 1);
-                tr.ExecuteNonQuery();
+                sql_cmd.CommandText = str.Remove(str.Length - 1);
+                sql_cmd.ExecuteNonQuery();
             }
         }
     }
