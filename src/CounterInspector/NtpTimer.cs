@@ -28,7 +28,7 @@ namespace CounterExplorer.CounterInspector
         }
 
         private bool _execute = false;
-        private TimeSpan _dst = new TimeSpan();
+        private TimeSpan _offset = new TimeSpan();
 
         private void OnSec(object state)
         {
@@ -43,8 +43,8 @@ namespace CounterExplorer.CounterInspector
                     _readTimeCounter--;
                 else
                 {
-                    var td = DateTime.Now;
-                    td = td.Add(_dst);
+                    var pcTime = DateTime.Now;
+                    pcTime = pcTime.Add(_offset);
                     try
                     {
                         try
@@ -58,11 +58,11 @@ namespace CounterExplorer.CounterInspector
                             if (testTime > new DateTime(2019, 01, 01) && testTime < new DateTime(2099, 01, 01))
                             {
                                 _ntpTime = testTime;
-                                var dst = testTime - DateTime.Now;
-                                if (Math.Abs(dst.TotalHours) < 14.0)
+                                var offset = testTime - DateTime.Now;
+                                if (Math.Abs(offset.TotalHours) < 14.0)
                                 {
-                                    _dst = dst;
-                                    td = DateTime.Now + _dst;
+                                    _offset = offset;
+                                    pcTime = DateTime.Now + _offset;
                                 }
                             }
                             else
@@ -81,7 +81,7 @@ namespace CounterExplorer.CounterInspector
                     {
                         // PcTime is always updated, using the last good offset even when the poll
                         // failed.
-                        _pcTime = td;
+                        _pcTime = pcTime;
                     }
                 }
             }

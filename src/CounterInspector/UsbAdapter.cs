@@ -110,14 +110,14 @@ namespace CounterExplorer.CounterInspector {
             DateTime ntpTime = _ntpTimer.NtpTime;
             if (pcTime!=DateTime.MinValue) {                
                 UInt16 regCount = 3;
-                List<ushort> ukw = dateTimeToUshort(pcTime);
+                List<ushort> timeRegs = dateTimeToUshort(pcTime);
                 if (ntpTime != DateTime.MinValue) { // Вставляем время серевра, если оно есть
-                    ukw.AddRange(dateTimeToUshort(ntpTime));
+                    timeRegs.AddRange(dateTimeToUshort(ntpTime));
                     regCount+=3;
                 }                
-                vals.Add(ukw.ToArray());
+                vals.Add(timeRegs.ToArray());
                 // Six registers are written when server time follows PC time, otherwise three.
-                list.AddWriteHoldingRegister("Time", (UInt16)281, regCount, "Время адаптера", 1, true, true, true, _adapterParams.IsValid ? 2 : 0);
+                list.AddWriteHoldingRegister("Time", 281, regCount, "Время адаптера", 1, true, true, true, _adapterParams.IsValid ? 2 : 0);
             }
             // vals pairs by position with list.Items: null for the read, the time block for the
             // write.
