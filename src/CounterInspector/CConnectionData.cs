@@ -51,21 +51,21 @@ namespace CounterExplorer.CounterInspector
         public CIPConnectionData(CMediaOptions mediaOptions)
         {
             IsOpened = false;
-            CMediaOverIPOptions mediaOptions1 = (CMediaOverIPOptions) mediaOptions;
+            CMediaOverIPOptions ipOptions = (CMediaOverIPOptions) mediaOptions;
             // SocketTimeout becomes the baseline read timeout. The adaptive logic in CDataMedia
             // scales the live timeout against this value.
-            if (!int.TryParse(mediaOptions1.SocketTimeout, out timeOutDef))
+            if (!int.TryParse(ipOptions.SocketTimeout, out timeOutDef))
             {
-                LastError = "Неверный Socket Timeout: " + mediaOptions1.SocketTimeout;
+                LastError = "Неверный Socket Timeout: " + ipOptions.SocketTimeout;
                 return;
             }
             IPAddress address;
-            if (!IPAddress.TryParse(mediaOptions1.IP, out address))
+            if (!IPAddress.TryParse(ipOptions.IP, out address))
             {
-                LastError = "Неверный IP адрес: " + mediaOptions1.IP;
+                LastError = "Неверный IP адрес: " + ipOptions.IP;
                 return;
             }
-            IP = new IPEndPoint(address, mediaOptions1.PortN);
+            IP = new IPEndPoint(address, ipOptions.PortN);
             try
             {
                 _tcpClient = new TcpClient();

@@ -404,13 +404,13 @@ namespace CounterExplorer.CounterInspector
             return _connectionData != null && _connectionData.Master != null && _connectionData.Master.Transport != null;
         }
 
-        private static int i = 0;
+        private static int _batchCount = 0;
 
 
 
         private void Worker()
         {
-            i++;
+            _batchCount++;
             for (var index = 0; index < _modbusParameters.Count; index++)
             {
                 CModbusParameter mp = _modbusParameters[index];
