@@ -14,8 +14,8 @@ namespace Cert
 
         private AsymmetricKeyParameter akp;
         private X509Certificate[] chain;
-        private X509CertificateEntry[] ce1;
-        private X509Certificate[] ce2;
+        private X509CertificateEntry[] chainEntries;
+        private X509Certificate[] signerChain;
 
         private X509Certificate[] Chain
         {
@@ -59,7 +59,7 @@ namespace Cert
                 akp = p12.GetKey(alias).Key;
 
                 X509CertificateEntry[] ce = p12.GetCertificateChain(alias);
-                ce1 = ce;
+                chainEntries = ce;
                 chain = new X509Certificate[ce.Length];
                 for (var k = 0; k < ce.Length; ++k)
                     chain[k] = ce[k].Certificate;
@@ -103,7 +103,7 @@ namespace Cert
                             text.Append("Подписано цифровой подписью:\n");
 
                             string name = null;
-                            var x500name = CertificateInfo.GetSubjectFields(ce1[0].Certificate);
+                            var x500name = CertificateInfo.GetSubjectFields(chainEntries[0].Certificate);
                             if (x500name != null)
                             {
                                 name = x500name.GetField("CN");
@@ -137,9 +137,9 @@ namespace Cert
                         fieldPosition.page, rect.Left, rect.Bottom, rect.Right, rect.Top);
             }
             var verif = fields.VerifySignature(name);
-            ce2 = verif.SignCertificateChain;
-            var c1 = ce1[0].Certificate.CertificateStructure.Signature;
-            var c2 = ce2[0].CertificateStructure.Signature;
+            signerChain = verif.SignCertificateChain;
+            var c1 = chainEntries[0].Certificate.CertificateStructure.Signature;
+            var c2 = signerChain[0].CertificateStructure.Signature;
             if (c1.Equals(c2) && fields.SignatureCoversWholeDocument(name) && verif.Verify())
             {
                 isOk = true;

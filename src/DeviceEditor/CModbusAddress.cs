@@ -75,7 +75,7 @@ namespace CounterExplorer.DeviceEditor
 
         public static CModbusAddress Default()
         {
-            return new CModbusAddress((UInt16)0);
+            return new CModbusAddress(0);
         }        
     }
 }
