@@ -94,7 +94,7 @@ namespace CounterExplorer
             List<ScatterPlot> allScatterPlots = new List<ScatterPlot>();
             var plotsByPeiod = new Dictionary<string, List<ScatterPlot>>();
             string[] Colors = new string[] { "#d62728", "#ff7f0e", "#2ca02c", "#bcbd22", "#1f77b4", "#9467bd" };
-            Dictionary<string, int> pidedNum = new Dictionary<string, int>();
+            Dictionary<string, int> seriesInPeriod = new Dictionary<string, int>();
             Dictionary<string, int> start_col_number = new Dictionary<string, int>
             {
                 {"hour", 0 },
@@ -107,12 +107,12 @@ namespace CounterExplorer
             {
                 if (data.X.Length > 0)
                 {
-                    if (!pidedNum.ContainsKey(data.Period)) pidedNum[data.Period] = 0;
+                    if (!seriesInPeriod.ContainsKey(data.Period)) seriesInPeriod[data.Period] = 0;
                     // Each period starts at its own offset in the palette: hour series take
-                    // colours 0 and 1, day 2 and 3, month 4 and 5. pidedNum counts series already
+                    // colours 0 and 1, day 2 and 3, month 4 and 5. seriesInPeriod counts series already
                     // coloured within a period.
-                    System.Drawing.Color cl = System.Drawing.ColorTranslator.FromHtml(Colors[pidedNum[data.Period] + start_col_number[data.Period]]);
-                    pidedNum[data.Period]++;
+                    System.Drawing.Color cl = System.Drawing.ColorTranslator.FromHtml(Colors[seriesInPeriod[data.Period] + start_col_number[data.Period]]);
+                    seriesInPeriod[data.Period]++;
                     ScatterPlot sp = plot.Plot.AddScatter(data.X, data.Y, color: cl, lineWidth: 2, markerSize: GetMarkerSizeByPeriod(data.Period), markerShape: GetMarkerShapeByPeriod(data.Period));
                     if (data.X.Length > 0)
                     {

@@ -535,7 +535,7 @@ namespace CounterExplorer.InspectorParameters {
         }
         #endregion
 
-        #region Комомоакп сообщений
+        #region Вывод сообщений
         /// <summary>
         /// Устаналиает сообщение для отображения в строке состояни (следует вызывать из нити UI!)
         /// </summary>
